@@ -1,0 +1,9 @@
+using brarorio.jsonrpc.dsl.Core;
+
+
+namespace brarorio.jsonrpc.dsl.DSLComponents
+{
+  public class DSLOdbc : DSLBaseActivity
+  {
+  }
+}

@@ -1,0 +1,10 @@
+namespace brarorio.jsonrpc.dsl.DSLComponents
+{
+    enum IronPythonExecute
+    {
+        ExecuteScript,
+        ExecuteMethod,
+        ExecuteInstanceMethod
+    }
+
+}

@@ -1,0 +1,104 @@
+namespace brarorio.jsonrpc.dsl.Dispatcher
+{
+    using System;
+    using System.Collections.Generic;
+    using brarorio.jsonrpc.dsl.container;
+    using brarorio.jsonrpc.dsl.Core;
+    using Zingy.helpers;
+
+    [Serializable]
+    public class DSLFLowCall : DSLBaseActivity
+    {
+        void SetParams(DSLDataContext context)
+        {
+
+            if (!Properties.ContainsKey("Params")) return;
+            var values = Properties["Params"] as mnField;
+
+            if (Properties["Params"].Values.Count > 0)
+            {
+                foreach (var dr in values.Values.Values)
+                {
+                    var pName = dr.Values["Name"].Value;
+                    var pValueJ = GetValueJToken(dr.Values["Value"].Value);
+
+                    context.SetValue(pName, pValueJ, typeOfContext.Private);
+
+                }
+            }
+        }
+
+        protected override void InternalExecute(DSLDataContext context)
+        {
+
+            DSLBaseActivity item = null;
+            var val = Properties["callid"] as mnField;
+            var forEachProp = new mnField();
+            var forEachItemProp = new mnField();
+
+            if (Properties.ContainsKey("ForEach")) {
+                forEachProp = Properties["ForEach"] as mnField;
+                forEachItemProp = Properties["ForEachItem"] as mnField;
+            }
+
+            using (var t = new DSLTimerContext("SetParams " + val.Value, logger))
+                SetParams(context);
+
+            item = binContainer.Pop(val.Value);
+
+            item.Measure = this.Measure;
+            item.SetLogger(logger);
+            
+            try
+            {
+
+                item.binContainer = binContainer;
+                item.SetLogger(logger);
+                item.ProcessId = ProcessId;
+                item.SetInArguments(context);
+
+                if (string.IsNullOrEmpty(forEachProp.Value))
+                {
+                    item.Execute(context);
+                }
+                else {
+
+                    var lst = context.GetJList(forEachProp.Value);
+                    foreach(var el in lst)
+                    {
+                        dynamic cntx = context.DataGramm;
+                        cntx[forEachItemProp.Value] = el;
+
+                        var keepstack = context.TryCatch;
+                        context.TryCatch = new Stack<object>();
+                        item.Execute(context);
+                        context.TryCatch = keepstack;
+
+                        if (context.IsError)
+                            break;
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+
+            }
+            finally {
+                using (var t = new DSLTimerContext("binContainer.Push " + val.Value, logger))
+                {
+                    binContainer.Push(val.Value, item);
+                };
+            }
+        }
+
+        public override void SetCustomProperties(string value)
+        {
+            
+        }
+
+        public override DSLBaseActivity[] GetNextActivity()
+        {
+            return base.GetNextActivity();
+        }
+    }
+}

@@ -1,0 +1,17 @@
+using System;
+using Microsoft.Extensions.Logging;
+using Newtonsoft.Json.Linq;
+using Zingy.helpers;
+using brarorio.jsonrpc.dsl.Core;
+
+namespace brarorio.jsonrpc.dsl.Dispatcher
+{
+  [Serializable]
+  public class DSLNop : DSLBaseActivity
+  {
+    public override void SetCustomProperties(string value)
+    {
+      throw new NotImplementedException();
+    }
+  }
+}

@@ -1,0 +1,18 @@
+using System;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Zingy.helpers;
+using brarorio.jsonrpc.dsl.Core;
+
+namespace brarorio.jsonrpc.dsl.Dispatcher
+{
+  [Serializable]
+  public class DSLStart : DSLBaseActivity
+  {
+    
+    public override void SetCustomProperties(string value)
+    {
+      throw new NotImplementedException();
+    }
+  }
+}

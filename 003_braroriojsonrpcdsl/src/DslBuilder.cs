@@ -1,0 +1,9 @@
+namespace brarorio.jsonrpc.dsl
+{
+    public class DslBuilder
+    {
+        public DslBuilder()
+        {
+        }
+    }
+}
