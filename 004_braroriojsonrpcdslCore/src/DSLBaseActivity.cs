@@ -1,4 +1,3 @@
-using brarorio.logger;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -188,6 +187,7 @@ namespace brarorio.jsonrpc.dsl.Core
                         if (!(val is JObject))
                         {
                             currentDest[tok.name] = new JObject();
+                            val = currentDest[tok.name];
                         }
                     }
                 }

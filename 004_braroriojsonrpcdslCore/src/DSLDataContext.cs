@@ -18,7 +18,6 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Linq;
 using Microsoft.Extensions.Caching.Memory;
-using static brarorio.utils.Extension;
 
 namespace brarorio.jsonrpc.dsl.Core
 {

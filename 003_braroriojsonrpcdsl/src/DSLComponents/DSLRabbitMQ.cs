@@ -1,4 +1,5 @@
 using brarorio.jsonrpc.dsl.Core;
+using Microsoft.Extensions.Logging;
 using Newtonsoft.Json.Linq;
 using RabbitMQ.Client;
 using RabbitMQ.Client.Events;
@@ -33,7 +34,7 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
 
             IConnection rbmqConnect = factory.CreateConnection();
 
-            return new d<IConnection>(rbmqConnect);
+            return new objConnect<IConnection>(rbmqConnect);
 
         }
 
@@ -392,7 +393,7 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
 
                     foreach (Zingy.helpers.mnField obj in _serializableProperties.Values.Values)
                     {
-                        var prop = new f<string, string>(obj.Values["Key"].Value, GetValue(obj.Values["Value"].Value));
+                        var prop = new KeyValuePair<string, string>(obj.Values["Key"].Value, GetValue(obj.Values["Value"].Value));
 
                         basicProperties.Headers.Add(prop.Key, prop.Value);
                     }

@@ -42,7 +42,7 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
             };
             var jsondata = DataContext.GetJToken(from);
             var transform = new XslCompiledTransform();
-            var xdoc = new XPathDocument(new System.IO.StringReader(jsondata.body));
+            var xdoc = new XPathDocument(new System.IO.StringReader((string)jsondata["body"]));
             transform.Load(xslpath);
             using (System.IO.StringWriter swr = new System.IO.StringWriter())
             {
@@ -69,7 +69,7 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
             string block = "";
             if (jsondata is JValue)
                 block = jsondata.ToString();
-            else block = jsondata.body.ToString();
+            else block = jsondata["body"].ToString();
             if (string.IsNullOrEmpty(block))
             {
                 throw new Exception($"Empty xml data return by path {from}!!");

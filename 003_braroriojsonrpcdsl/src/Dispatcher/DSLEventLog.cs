@@ -1,7 +1,6 @@
 namespace brarorio.jsonrpc.dsl.Dispatcher
 {
     using System;
-    using brarorio.jsonrpc.dsl.container;
     using brarorio.jsonrpc.dsl.Core;
     using Newtonsoft.Json.Linq;
     using Microsoft.Extensions.Logging;

@@ -2,7 +2,6 @@ namespace brarorio.jsonrpc.dsl.Dispatcher
 {
     using System;
     using System.Collections.Generic;
-    using brarorio.jsonrpc.dsl.container;
     using brarorio.jsonrpc.dsl.Core;
     using Zingy.helpers;
 

@@ -4,7 +4,6 @@ namespace brarorio.jsonrpc.dsl.Dispatcher
     using System.ComponentModel;
     using System.IO;
     using System.Xml.Serialization;
-    using brarorio.jsonrpc.dsl.container;
     using brarorio.jsonrpc.dsl.Core;
     using brarorio.jsonrpc.dsl.DSLComponents;
 

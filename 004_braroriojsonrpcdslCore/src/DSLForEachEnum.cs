@@ -1,0 +1,7 @@
+namespace brarorio.jsonrpc.dsl.Core
+{
+    public enum DSLForEachEnum
+    {
+        None
+    }
+}

@@ -1,0 +1,6 @@
+namespace brarorio.jsonrpc.dsl.Core
+{
+    public interface IDSLActivity
+    {
+    }
+}
