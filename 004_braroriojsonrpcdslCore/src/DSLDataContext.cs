@@ -232,7 +232,7 @@ namespace brarorio.jsonrpc.dsl.Core
             {
                 // Yields an empty string when rpcMethod or its id is missing. For example,
                 // {"id":7} gives "7".
-                return string.Format(@"{0}", DataGramm.rpcMethod?.id?.Value);
+                return string.Format(@"{0}", (object)DataGramm.rpcMethod?.id?.Value);
             }
         }
 

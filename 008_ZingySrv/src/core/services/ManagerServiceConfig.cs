@@ -1,0 +1,7 @@
+namespace ZingySrv.core.services
+{
+    public class ManagerServiceConfig
+    {
+        public AppSetting appSetting { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace ZingySrv.settings
+{
+    public enum AppType
+    {
+        node
+    }
+}
