@@ -61,7 +61,6 @@ namespace brarorio.dsl.bin
             {
                 using (var reader = new BsonDataReader(ms))
                 {
-                    var jsonStr = reader.ReadAsString();
                     var serializer = new JsonSerializer
                     {
                         TypeNameHandling = TypeNameHandling.Auto,

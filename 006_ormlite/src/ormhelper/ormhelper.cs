@@ -18,8 +18,10 @@ namespace ormhelper
 		    XmlDocument doc=new XmlDocument();
 		    doc.Load(filename);
 		    
-		    XmlNode node = doc.SelectSingleNode("/edmx:EDMX/edmx:Runtime/edmx:StorageModels");
-		    XmlNode node1=doc.SelectSingleNode("/edmx:EDMX/edmx:Runtime/edmx:ConceptualModels");
+		    XmlNamespaceManager ns = new XmlNamespaceManager(doc.NameTable);
+		    ns.AddNamespace("edmx", doc.DocumentElement.NamespaceURI);
+		    XmlNode node = doc.SelectSingleNode("/edmx:EDMX/edmx:Runtime/edmx:StorageModels", ns);
+		    XmlNode node1=doc.SelectSingleNode("/edmx:EDMX/edmx:Runtime/edmx:ConceptualModels", ns);
 	    }
 
 	}
@@ -33,7 +35,7 @@ namespace ormhelper
 	[System.Xml.Serialization.XmlRootAttribute(Namespace="", IsNullable=false)]
 	public class EntityType
 	{
-		private EntityTypeKeyPropertyRef[][] keyField;
+		private EntityTypeKeyPropertyRef[] keyField;
 		
 		private EntityTypeProperty[] propertyField;
 		
@@ -44,7 +46,7 @@ namespace ormhelper
 		/// <remarks/>
 		[System.Xml.Serialization.XmlArrayAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)]
 		[System.Xml.Serialization.XmlArrayItemAttribute("PropertyRef", typeof(EntityTypeKeyPropertyRef), Form=System.Xml.Schema.XmlSchemaForm.Unqualified, IsNullable=false)]
-		public EntityTypeKeyPropertyRef[][] Key
+		public EntityTypeKeyPropertyRef[] Key
 		{
 			get
 			{

@@ -356,7 +356,7 @@ namespace ormlite
                 sql_cmd = sql_cmd + " inner join " + entityname + " as " + _alias + " on ( ";
                 sql_cmd = sql_cmd + alias() + "." + leftright[0] + " >= " + alias() + "_1." + leftright[0] + " AND " + alias() + "." + leftright[1] + " <= " + alias() + "_1." + leftright[1];
                 sql_cmd = sql_cmd + " ) ";
-                sql_cmd = sql_cmd + " \n\t" + this.makewhere(ref cmd,this.aFilter,this.aFilter) + "  \n\t" + sRootId + " " + makesort();
+                sql_cmd = sql_cmd + " \n\t" + this.makewhere(ref cmd,new NameValueCollection(),this.aFilter) + "  \n\t" + sRootId + " " + makesort();
                 if (!string.IsNullOrEmpty(rootid))
                 {
                     AddToDbCommand(ref cmd, "treerootid", rootid);
