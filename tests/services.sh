@@ -30,7 +30,7 @@ if ! rabbitmqctl -q status >/dev/null 2>&1; then
   rabbitmqctl -q await_startup --timeout 120 >/dev/null 2>&1 || rabbitmqctl -q wait --timeout 120 /var/lib/rabbitmq/mnesia/rabbit@$(hostname -s).pid
 fi
 
-mkdir -p /tmp/zingy-mail
+mkdir -p /tmp/zingy-mail/tmp /tmp/zingy-mail/new /tmp/zingy-mail/cur
 if ! (exec 3<>/dev/tcp/127.0.0.1/8025) 2>/dev/null; then
   (/usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:8025 -c aiosmtpd.handlers.Mailbox /tmp/zingy-mail >/tmp/zingy-smtp.log 2>&1 &)
   for _ in $(seq 30); do (exec 3<>/dev/tcp/127.0.0.1/8025) 2>/dev/null && break; sleep 1; done

@@ -52,6 +52,10 @@ namespace ZingySrv
             AppConfiguration.GetSection("AppSetting").Bind(appsetting);
 
 
+            var identity = appsetting.Settings.server.identityprovider;
+            if (identity != null && identity.@default)
+                System.Data.Common.DbProviderFactories.RegisterFactory(identity.provider, brarorio.srv.dbcommon.DBCommonProviderFactory.GetFactory(identity.provider));
+
             var plugins = Zingy.Plugins.Core.ZingyPluginsCore.GetPlugins("./Plugins");
             Zingy.Plugins.Core.ZingyPluginsCore.LoadPlugins(plugins);
 

@@ -159,13 +159,8 @@ namespace ZingySrv.Tests
                 Path.Combine("tests", "ZingySrv.Tests"), "008_ZingySrv");
             foreach (var file in Directory.GetFiles(output))
                 File.Copy(file, Path.Combine(node, Path.GetFileName(file)), true);
-            File.Copy(Path.Combine(ServerHost.RepoRoot, "tests", "ZingySrv.Tests", "data", "zingy.dat"), Path.Combine(node, "zingy.dat"), true);
             Directory.Move(plugins, Path.Combine(node, "Plugins"));
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            var url = "http://127.0.0.1:" + port;
+            var url = "http://127.0.0.1:" + ServerHost.FreePort();
             var start = new ProcessStartInfo("dotnet", "ZingySrv.dll --urls " + url +
                 " --AppSetting:Settings:server:bindata=zingy.dat --AppSetting:Gates:Gate:0:id=plugged --AppSetting:Gates:Gate:0:name=plugged")
             { WorkingDirectory = node, RedirectStandardOutput = true };

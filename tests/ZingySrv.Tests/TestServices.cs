@@ -20,13 +20,13 @@ namespace ZingySrv.Tests
         public static string MySql => (string)Settings["mysql"];
 
         /// <summary>Registers MySqlConnector by name, as a caller of ormlite and CUser does, and runs the SQL.</summary>
-        public static void Sql(string sql)
+        public static object Sql(string sql)
         {
             DbProviderFactories.RegisterFactory("MySqlConnector", MySqlConnectorFactory.Instance);
             using var cn = new MySqlConnection(MySql);
             cn.Open();
             using var cmd = new MySqlCommand(sql, cn);
-            cmd.ExecuteNonQuery();
+            return cmd.ExecuteScalar();
         }
     }
 }

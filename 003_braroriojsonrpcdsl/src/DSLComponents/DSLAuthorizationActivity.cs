@@ -86,14 +86,14 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
 			List<Claim> list; list = new List<Claim>();
 			DateTime dateExpires; dateExpires = DateTime.UtcNow;
 			list.Add(new Claim("sub", String.Format("{0}",((dynamic)DataContext.Environment).sub)));
-			list.Add(new Claim("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier", ((dynamic)DataContext.Local).userIdentity));
-			list.Add(new Claim("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/name", ((dynamic)DataContext.Local).userLogin));
+			list.Add(new Claim("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier", (string)((dynamic)DataContext.Local).userIdentity));
+			list.Add(new Claim("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/name", (string)((dynamic)DataContext.Local).userLogin));
 			System.IdentityModel.Tokens.Jwt.JwtPayload payload;
-			payload = new System.IdentityModel.Tokens.Jwt.JwtPayload(((dynamic)DataContext.Environment).iss, ((dynamic)DataContext.Environment).aud, 
+			payload = new System.IdentityModel.Tokens.Jwt.JwtPayload((string)((dynamic)DataContext.Environment).iss, (string)((dynamic)DataContext.Environment).aud, 
 					list, 
 					dateExpires, 
-					dateExpires.AddMinutes(((dynamic)DataContext.Environment).lifeTime));
-					return CUser.MakeJwt(payload, ((dynamic)DataContext.Environment).secureKey);
+					dateExpires.AddMinutes((double)((dynamic)DataContext.Environment).lifeTime));
+					return CUser.MakeJwt(payload, (string)((dynamic)DataContext.Environment).secureKey);
 		}
 
 		private bool ValidateJwt(string authtoken)

@@ -38,10 +38,11 @@ namespace brarorio.jsonrpc.dsl.Dispatcher
                             }
                         }
 
-                        if (item.Next != null && item.Next.Length > 0)
+                        var nexts = item.Next;
+                        if (nexts != null && nexts.Length > 0)
                         {
                             if (!item.IsAsync)
-                                item = item.Next[0];
+                                item = nexts[0];
                             else
                             {
                             }
@@ -83,10 +84,11 @@ namespace brarorio.jsonrpc.dsl.Dispatcher
                             item = (DSLBaseActivity)newContext.TryCatch.Pop();
                     }
 
-                    if (item.Next != null && item.Next.Length > 0)
+                    var nexts = item.Next;
+                    if (nexts != null && nexts.Length > 0)
                     {
                         if (!item.IsAsync)
-                            item = item.Next[0];
+                            item = nexts[0];
                         else
                         {
 
