@@ -1,11 +1,14 @@
 #!/usr/bin/env bash
 # Installs (Debian packages, as root) and starts on 127.0.0.1 what the tests need:
-# MariaDB on 3306, RabbitMQ on 5672, an SMTP server (aiosmtpd) on 8025 that keeps mail in a folder.
+# MariaDB on 3306, RabbitMQ on 5672, an SMTP server (aiosmtpd) on 8025 that keeps mail in a folder;
+# and Mono with Xvfb for CydaNix.Controls.
 set -euo pipefail
 need=()
 command -v mariadbd >/dev/null || need+=(mariadb-server)
 command -v rabbitmq-server >/dev/null || need+=(rabbitmq-server)
 /usr/bin/python3 -c 'import aiosmtpd' 2>/dev/null || need+=(python3-aiosmtpd)
+command -v mono >/dev/null || need+=(mono-devel)
+command -v xvfb-run >/dev/null || need+=(xvfb xauth)
 if [ ${#need[@]} -gt 0 ]; then
   apt-get update -qq
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" >/dev/null

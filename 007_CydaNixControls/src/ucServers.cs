@@ -21,7 +21,6 @@ using System.Windows.Forms;
 using MeltetixDmgr.Common;
 using CydaNix.Forms;
 using Ionic.Zip;
-using CydaNix.Utils;
 
 namespace CydaNix.Controls
 {
@@ -257,7 +256,9 @@ namespace CydaNix.Controls
         /// </summary>
         private string GetFullPathServer(string id)
         {
-            return AppDomain.CurrentDomain.BaseDirectory + "nodes\\" + id + "\\";
+            // A process's working directory is not mapped by MONO_IOMAP, so this path is built with
+            // the platform's separator.
+            return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "nodes", id) + Path.DirectorySeparatorChar;
         }
 
         /// <summary>

@@ -1,0 +1,10 @@
+namespace MeltetixDmgr.Common
+{
+    public enum ActionType
+    {
+        Status,
+        Add,
+        ServerAdd,
+        GetInfo
+    }
+}
