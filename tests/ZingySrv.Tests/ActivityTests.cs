@@ -269,9 +269,13 @@ namespace ZingySrv.Tests
             var token = good.response.Headers.GetValues("Authorization").Single().Substring("Bearer ".Length);
             Assert.NotEmpty(token);
 
-            var wrong = await ActivityServer.Call(client, "auth", new { }, auth: Basic("ann", "nope"));
-            Same("{'userLogin':'ann','userIdentity':''}", wrong.reply["result"]["local"]);
-            Assert.Equal("Bearer", wrong.response.Headers.GetValues("Authorization").Single());
+            // A wrong password, and the right one in other letter case.
+            foreach (var password in new[] { "nope", "SECRET" })
+            {
+                var wrong = await ActivityServer.Call(client, "auth", new { }, auth: Basic("ann", password));
+                Same("{'userLogin':'ann','userIdentity':''}", wrong.reply["result"]["local"]);
+                Assert.Equal("Bearer", wrong.response.Headers.GetValues("Authorization").Single());
+            }
 
             var bearer = await ActivityServer.Call(client, "auth", new { }, auth: new AuthenticationHeaderValue("Bearer", token));
             Same("{'userLogin':'ann','userIdentity':'1'}", bearer.reply["result"]["local"]);
