@@ -1,12 +1,13 @@
 #!/usr/bin/env bash
 # Installs (Debian packages, as root) and starts on 127.0.0.1 what the tests need:
-# MariaDB on 3306, RabbitMQ on 5672, an SMTP server (aiosmtpd) on 8025 that keeps mail in a folder;
-# and Mono with Xvfb for CydaNix.Controls.
+# MariaDB on 3306, RabbitMQ on 5672, an SMTP server (aiosmtpd) on 8025 that keeps mail in a folder,
+# InfluxDB on 8086; and Mono with Xvfb for CydaNix.Controls.
 set -euo pipefail
 need=()
 command -v mariadbd >/dev/null || need+=(mariadb-server)
 command -v rabbitmq-server >/dev/null || need+=(rabbitmq-server)
 /usr/bin/python3 -c 'import aiosmtpd' 2>/dev/null || need+=(python3-aiosmtpd)
+command -v influxd >/dev/null || need+=(influxdb)
 command -v mono >/dev/null || need+=(mono-devel)
 command -v xvfb-run >/dev/null || need+=(xvfb xauth)
 if [ ${#need[@]} -gt 0 ]; then
@@ -37,4 +38,10 @@ mkdir -p /tmp/zingy-mail/tmp /tmp/zingy-mail/new /tmp/zingy-mail/cur
 if ! (exec 3<>/dev/tcp/127.0.0.1/8025) 2>/dev/null; then
   (/usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:8025 -c aiosmtpd.handlers.Mailbox /tmp/zingy-mail >/tmp/zingy-smtp.log 2>&1 &)
   for _ in $(seq 30); do (exec 3<>/dev/tcp/127.0.0.1/8025) 2>/dev/null && break; sleep 1; done
+fi
+
+if ! curl -sf http://127.0.0.1:8086/ping >/dev/null 2>&1; then
+  (INFLUXDB_HTTP_BIND_ADDRESS=127.0.0.1:8086 INFLUXDB_BIND_ADDRESS=127.0.0.1:8088 \
+    runuser -u influxdb -- influxd -config /etc/influxdb/influxdb.conf >/tmp/zingy-influxdb.log 2>&1 &)
+  for _ in $(seq 30); do curl -sf http://127.0.0.1:8086/ping >/dev/null 2>&1 && break; sleep 1; done
 fi

@@ -276,10 +276,10 @@ namespace ZingySrv
                             {
                                 options.InfluxDb.BaseUri = new Uri(AppConfiguration["MetricsOptions:Reporting:Settings:baseuri"]);
                                 options.InfluxDb.Database = AppConfiguration["MetricsOptions:Reporting:Settings:dbname"];
-                                options.InfluxDb.Consistenency = "consistency";
+                                options.InfluxDb.Consistenency = null;
                                 options.InfluxDb.UserName = AppConfiguration["MetricsOptions:Reporting:Settings:user"];
                                 options.InfluxDb.Password = AppConfiguration["MetricsOptions:Reporting:Settings:password"];
-                                options.InfluxDb.RetentionPolicy = "rp";
+                                options.InfluxDb.RetentionPolicy = null;
                                 options.InfluxDb.CreateDataBaseIfNotExists = bool.Parse(AppConfiguration["MetricsOptions:Reporting:Settings:createdb"]);
                                 options.HttpPolicy.BackoffPeriod = TimeSpan.FromSeconds(30);
                                 options.HttpPolicy.FailuresBeforeBackoff = 5;

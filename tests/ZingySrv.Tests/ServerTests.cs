@@ -114,6 +114,22 @@ namespace ZingySrv.Tests
         }
 
         [Fact]
+        public async Task ReportingToInfluxDbStoresTheGateCounts()
+        {
+            var influx = (string)TestServices.Settings["influxdb"];
+            var db = "zingy" + Guid.NewGuid().ToString("N");
+            using var server = ServerHost.Start(ServerHost.NewContentRoot(), "MetricsOptions:ReportingEnabled=true",
+                "MetricsOptions:Reporting:Target=InfluxDB", "MetricsOptions:Reporting:Flushinterval=1",
+                "MetricsOptions:Reporting:Settings:baseuri=" + influx, "MetricsOptions:Reporting:Settings:dbname=" + db);
+            for (int i = 0; i < 3; i++)
+                await Post(server.CreateClient(), "/echo", "{\"method\":\"m\",\"params\":{},\"id\":1}");
+
+            using var client = new HttpClient { BaseAddress = new Uri(influx) };
+            var query = "query?db=" + db + "&q=" + Uri.EscapeDataString("SELECT last(count) FROM \"ZingySrv.Request Timer echo.m\"");
+            await WaitFor(() => (long?)JObject.Parse(client.GetStringAsync(query).Result).SelectToken("results[0].series[0].values[0][1]") == 3);
+        }
+
+        [Fact]
         public async Task EnabledServicesRunTheirFlowOnSchedule()
         {
             using var server = ServerHost.Start(ServerHost.NewContentRoot(),

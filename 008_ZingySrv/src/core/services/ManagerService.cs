@@ -40,11 +40,15 @@ namespace ZingySrv.core.services
         private async Task Schedule(Service service, CancellationToken stoppingToken)
         {
             var cron = string.IsNullOrEmpty(service.cron) ? null : CrontabSchedule.Parse(service.cron);
+            var occurrence = DateTime.Now;
             while (!stoppingToken.IsCancellationRequested)
             {
+                // The next occurrence after the one just run: a delay that wakes early must not run it twice.
+                if (cron != null)
+                    occurrence = cron.GetNextOccurrence(occurrence > DateTime.Now ? occurrence : DateTime.Now);
                 var delay = cron == null
                     ? TimeSpan.FromSeconds(double.Parse(service.every))
-                    : cron.GetNextOccurrence(DateTime.Now) - DateTime.Now;
+                    : occurrence - DateTime.Now;
                 try
                 {
                     await Task.Delay(delay > TimeSpan.Zero ? delay : TimeSpan.Zero, stoppingToken);
