@@ -65,7 +65,7 @@ namespace Zingy.Plugins.Core
 
             foreach (Assembly assembly in plugins)
             {
-                Type type = assembly.GetTypes().SingleOrDefault(
+                Type type = assembly.GetTypes().FirstOrDefault(
                     _type => _type.Name == typename
                 );
 

@@ -198,12 +198,12 @@ namespace brarorio.dsl.bin
                 }
                 finally
                 {
-                    logger?.LogWarning(JsonConvert.SerializeObject(this.Environment, Formatting.Indented));
+                    logger?.LogWarning(JsonConvert.SerializeObject(this.Environment.Keys, Formatting.Indented));
                 }
             }
             Connectors();
             InitPooling();
-            logger?.LogWarning(JsonConvert.SerializeObject(GlobalResourceCount(), Formatting.Indented));
+            logger?.LogWarning(JsonConvert.SerializeObject(GlobalResourceCount().Values, Formatting.Indented));
         }
         public Dictionary<string, string> openApiJson { get; } = new Dictionary<string, string>();
 
@@ -244,7 +244,7 @@ namespace brarorio.dsl.bin
                             var conin = su.GetMethod("Instance").Invoke(null, null);
                             if (conin == null)
                             {
-                                break;
+                                continue;
                             }
 
                             try

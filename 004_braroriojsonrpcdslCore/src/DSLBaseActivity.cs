@@ -179,7 +179,9 @@ namespace brarorio.jsonrpc.dsl.Core
                     // so we can continue downwards
                     if (parse.CurrentIndex == parse.Count)
                     {
-                        currentDest.Property(tok.name).Value = new JValue(value);
+                        currentDest.Property(tok.name).Value = (value is JToken)
+                                                    ? (JToken)value
+                                                    : new JValue(value);
                         return;
                     }
                     else

@@ -156,18 +156,20 @@ namespace brarorio.jsonrpc.dsl.Core
                     { token.ThrowIfCancellationRequested(); }
                 }
             }
-            // Rewinding lets a body that earlier code read from a buffered stream be read again
-            // from the start; a stream that cannot seek is read from wherever it stands.
+            // Buffering makes the body seekable, so a body that earlier code read is read again
+            // from the start.
+            httpContext.Request.EnableBuffering();
             if (httpContext.Request.Body.CanSeek)
             {
                 httpContext.Request.Body.Seek(0, SeekOrigin.Begin);
             }
-            // Disposing the StreamReader also disposes the request body stream, so the body can be
-            // read only once through this method.
-            using (StreamReader stream = new StreamReader(httpContext.Request.Body))
+            // The body is buffered and left open, and rewound after reading, so that Request.Form
+            // can read it again for form content types.
+            using (StreamReader stream = new StreamReader(httpContext.Request.Body, leaveOpen: true))
             {
                 str = stream.ReadToEndAsync().GetAwaiter().GetResult();
             }
+            httpContext.Request.Body.Seek(0, SeekOrigin.Begin);
             return str;
         }
 
@@ -329,9 +331,14 @@ namespace brarorio.jsonrpc.dsl.Core
                     }
                     else
                     {
-                        if (!(r is JObject) && clear)
+                        // A value that is not an object is replaced by one only when clear is set;
+                        // otherwise the rest of the path has nowhere to go.
+                        if (!(r is JObject))
                         {
+                            if (!clear)
+                                throw new Exception(string.Format("{0} holds a value that is not an object", token.name));
                             jsonNode[token.name] = new JObject();
+                            r = jsonNode[token.name];
                         }
                     }
                 }
@@ -377,7 +384,7 @@ namespace brarorio.jsonrpc.dsl.Core
             catch (Exception ex)
             {
                 throw new Exception(string.Format("Variable Name: {0} Value:{1} \n\r Тип контекста {2}  \n\r {3}"
-                , PropertyPath, value.ToString(), TypeOfContext, ex.Message));
+                , PropertyPath, value?.ToString(), TypeOfContext, ex.Message));
             }
 
         }

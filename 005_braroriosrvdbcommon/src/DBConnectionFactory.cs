@@ -1,12 +1,13 @@
 /*
  * Keeps one DBConnectionPool for each connection string in a static dictionary that is shared
  * across all callers. AddPool must run for a string before Get is called with it. Return finds the
- * pool through the connection's ConnectionString property, so the connection must report the same
- * string its pool was registered under.
+ * pool that Get took the connection from, since a provider may rewrite the connection's
+ * ConnectionString on Open; a connection that Get did not give out is looked up by that string.
  */
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data.Common;
+using System.Runtime.CompilerServices;
 
 namespace brarorio.srv.dbcommon
 {
@@ -18,6 +19,11 @@ namespace brarorio.srv.dbcommon
         static ConcurrentDictionary<string, DBConnectionPool> connectionPools = new ConcurrentDictionary<string, DBConnectionPool>();
 
         /// <summary>
+        /// пул, из которого Get выдал подключение
+        /// </summary>
+        static ConditionalWeakTable<DbConnection, DBConnectionPool> connectionOwners = new ConditionalWeakTable<DbConnection, DBConnectionPool>();
+
+        /// <summary>
         /// Добавить connection pool в список доступных пулов
         /// </summary>
         public static void AddPool(string ProviderName, string ConnectionString, int minSize, int maxSize)
@@ -25,9 +31,12 @@ namespace brarorio.srv.dbcommon
             DBConnectionPool pool = null;
             // If a pool already exists for this string, it is kept even when the provider or sizes
             // differ, so repeated calls change nothing.
-            if (!connectionPools.TryGetValue(ConnectionString, out pool)){
-                pool = new DBConnectionPool(ProviderName, ConnectionString, minSize, maxSize);
-                connectionPools.TryAdd(ConnectionString, pool);
+            lock (connectionPools)
+            {
+                if (!connectionPools.TryGetValue(ConnectionString, out pool)){
+                    pool = new DBConnectionPool(ProviderName, ConnectionString, minSize, maxSize);
+                    connectionPools.TryAdd(ConnectionString, pool);
+                }
             }
         }
 
@@ -42,6 +51,7 @@ namespace brarorio.srv.dbcommon
             // Get only looks the pool up and never creates one; pools come only from AddPool.
             connectionPools.TryGetValue(ConnectionString, out pool);
             connection = pool.Get();
+            connectionOwners.AddOrUpdate((DbConnection)connection, pool);
             return connection;
         }
 
@@ -52,9 +62,12 @@ namespace brarorio.srv.dbcommon
         public static void Return(DbConnection cn)
         {
             DBConnectionPool pool;
-            // A connection whose string matches no pool is not stored anywhere and is simply left
+            // A connection whose pool is not found is not stored anywhere and is simply left
             // with the caller.
-            connectionPools.TryGetValue(cn.ConnectionString, out pool);
+            if (connectionOwners.TryGetValue(cn, out pool))
+                connectionOwners.Remove(cn);
+            else
+                connectionPools.TryGetValue(cn.ConnectionString, out pool);
             if (pool != null)
                 pool.Return(cn);
         }

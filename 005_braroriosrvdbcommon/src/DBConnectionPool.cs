@@ -2,7 +2,8 @@
  * Holds open connections for one provider and connection string in a concurrent FIFO queue. The
  * constructor opens minSize connections up front. Get dequeues one or, when the queue is empty,
  * creates and opens a new one. Return enqueues a connection for reuse. Connections are handed out
- * open because CreateConnection opens each one before returning it.
+ * open because CreateConnection opens each one before returning it, and Get disposes a queued
+ * connection that is no longer open and takes the next.
  */
 using System;
 using System.Collections.Concurrent;
@@ -65,7 +66,11 @@ namespace brarorio.srv.dbcommon
             DbConnection connection = null;
             // TryDequeue leaves connection null when the queue is empty, and that null is what
             // triggers creating a new connection.
-            queues.TryDequeue(out connection);
+            while (queues.TryDequeue(out connection) && connection.State != System.Data.ConnectionState.Open)
+            {
+                connection.Dispose();
+                connection = null;
+            }
             if (connection == null)
             {
                 connection = CreateConnection();
@@ -92,9 +97,19 @@ namespace brarorio.srv.dbcommon
             // only on demand by Get.
             if (_minSize > 0)
             {
-                for (int i = 0; i < _minSize; i++)
+                try
                 {
-                    queues.Enqueue(CreateConnection());
+                    for (int i = 0; i < _minSize; i++)
+                    {
+                        queues.Enqueue(CreateConnection());
+                    }
+                }
+                catch
+                {
+                    // The connections opened before the failure are closed.
+                    while (queues.TryDequeue(out var opened))
+                        opened.Dispose();
+                    throw;
                 }
             }
         }

@@ -1,6 +1,7 @@
 using brarorio.dsl.bin;
 using brarorio.jsonrpc.dsl.Core;
 using brarorio.jsonrpc.dsl.DSLComponents;
+using System.Linq;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using Zingy.helpers;
@@ -25,6 +26,20 @@ namespace ZingySrv.Tests
             Assert.Equal("v", (string)((JToken)ctx.GetValue("d", typeOfContext.DataGram))["k"]);
             Assert.Null(ctx.GetValue("a.b.c"));
             Assert.Null(ctx.GetValue("a.missing", typeOfContext.Output));
+            // A path through a value that is not an object is refused, not written elsewhere.
+            Assert.Throws<System.Exception>(() => ctx.SetValue("a.b.c", 3));
+        }
+
+        [Fact]
+        public void InitDataGrammReadsTheBodyAndTheForm()
+        {
+            var http = new Microsoft.AspNetCore.Http.DefaultHttpContext();
+            http.Request.ContentType = "application/x-www-form-urlencoded";
+            http.Request.Body = new System.IO.MemoryStream(System.Text.Encoding.UTF8.GetBytes("a=1"));
+            var ctx = new DSLDataContext { httpContext = http };
+            ctx.initDataGramm();
+            Assert.Equal("a=1", (string)ctx.DataGramm.Body);
+            Assert.Equal("1", (string)((JToken)ctx.DataGramm.Form).Single()["Value"][0]);
         }
 
         [Fact]
@@ -55,6 +70,8 @@ namespace ZingySrv.Tests
             Assert.Equal("x", (string)dest.SelectToken("b.c.d"));
             Assert.Equal(7, (int)dest.SelectToken("a.e"));
             Assert.Null(dest["e"]);
+            mnAssignValue.TrySetValue(dest, "b.c.d", new JObject { ["k"] = "v" });
+            Assert.Equal("v", (string)dest.SelectToken("b.c.d.k"));
         }
 
         [Fact]

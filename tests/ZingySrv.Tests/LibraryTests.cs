@@ -120,6 +120,8 @@ namespace ZingySrv.Tests
             File.WriteAllText(Path.Combine(folder, "zingysrv.config.json"),
                 "{'db':[{'host':'new'}],'mq':{'ConnectionString':'amqp://new','ProviderName':'TestMqConnector'}}".Replace('\'', '"'));
             var current = Directory.GetCurrentDirectory();
+            var logs = new LogSink();
+            bin.logger = logs;
             try
             {
                 Directory.SetCurrentDirectory(folder);
@@ -135,6 +137,9 @@ namespace ZingySrv.Tests
             var counts = bin.GlobalResourceCount();
             Assert.Equal(10, counts["amqp://new"]);
             Assert.Equal(3, counts["mnpooling"]);
+            // Connection strings, which hold credentials, are not logged.
+            Assert.NotEmpty(logs.Messages);
+            Assert.DoesNotContain(logs.Messages, m => m.Contains("amqp://"));
         }
 
         [Fact]
@@ -147,25 +152,24 @@ namespace ZingySrv.Tests
         [Fact]
         public void ConnectionPoolOpensItsMinimumAndReusesReturnedConnections()
         {
-            // Return finds the pool by the string that an open connection reports, which
-            // MySqlConnector rewrites on Open: the pool is registered under that string.
-            string reported;
-            using (var probe = new MySqlConnection(TestServices.MySql))
-            {
-                probe.Open();
-                reported = probe.ConnectionString;
-            }
-            DBConnectionFactory.AddPool("MySqlConnector", reported, 1, 5);
-            var first = (MySqlConnection)DBConnectionFactory.Get(reported);
-            var second = (MySqlConnection)DBConnectionFactory.Get(reported);
+            // MySqlConnector drops the password from a connection's ConnectionString on Open.
+            var connectionString = TestServices.MySql.Replace(";Persist Security Info=true", "");
+            DBConnectionFactory.AddPool("MySqlConnector", connectionString, 1, 5);
+            var first = (MySqlConnection)DBConnectionFactory.Get(connectionString);
+            var second = (MySqlConnection)DBConnectionFactory.Get(connectionString);
             Assert.NotSame(first, second);
             Assert.Equal(ConnectionState.Open, first.State);
             Assert.Equal(ConnectionState.Open, second.State);
 
             DBConnectionFactory.Return(second);
-            Assert.Same(second, DBConnectionFactory.Get(reported));
-            DBConnectionFactory.Return(first);
+            Assert.Same(second, DBConnectionFactory.Get(connectionString));
+            // A connection that was closed before it came back is not handed out again.
+            second.Close();
             DBConnectionFactory.Return(second);
+            var third = (MySqlConnection)DBConnectionFactory.Get(connectionString);
+            Assert.Equal(ConnectionState.Open, third.State);
+            DBConnectionFactory.Return(first);
+            DBConnectionFactory.Return(third);
         }
 
         [Fact]
