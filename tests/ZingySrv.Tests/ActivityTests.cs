@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
@@ -84,6 +85,23 @@ namespace ZingySrv.Tests
 
         private static void Same(string expected, JToken actual) => Assert.Equal(JToken.Parse(expected), actual, JToken.EqualityComparer);
 
+        /// <summary>A loopback URL that answers one request with the status and body given.</summary>
+        private static string AnswerOnce(int status, string body)
+        {
+            var url = "http://127.0.0.1:" + ServerHost.FreePort() + "/";
+            var listener = new HttpListener();
+            listener.Prefixes.Add(url);
+            listener.Start();
+            listener.GetContextAsync().ContinueWith(t =>
+            {
+                t.Result.Response.StatusCode = status;
+                t.Result.Response.OutputStream.Write(Encoding.UTF8.GetBytes(body));
+                t.Result.Response.Close();
+                listener.Stop();
+            });
+            return url;
+        }
+
         [Fact]
         public async Task FlowRunsItsStepsInOrderThroughMarkersAndTheEndPointChain()
         {
@@ -125,18 +143,25 @@ namespace ZingySrv.Tests
         public async Task FlowCallPassesParamsAndRunsOncePerForEachItem()
         {
             Same("{'x':7,'seen':[1,2,3]}", await server.Result("call", new { x = 7, list = new[] { 1, 2, 3 } }));
+            // A ForEach call whose item name is unset fails the call.
+            await server.Error("callbad", new { list = new[] { 1 } });
         }
 
         [Fact]
         public async Task AsyncRunsEachActivityOnItsOwnContextCopy()
         {
             Same("{'results':[{'r':'one'},{'r':'two'}]}", await server.Result("async", new { }));
+            // A step marked IsAsync ends the flow: the step after it is not run by the flow.
+            using var client = new HttpClient { BaseAddress = new Uri(server.Url), Timeout = TimeSpan.FromSeconds(10) };
+            Same("{}", (await ActivityServer.Call(client, "asyncstep", new { })).reply["result"]);
         }
 
         [Fact]
         public async Task AwaitRunsItsChain()
         {
-            Same("{'a':'1','b':'1'}", await server.Result("await", new { }));
+            // Its chain is shorter than its items: the last step runs once. The flow then runs the
+            // chain once more, from the await's startID.
+            Same("{'a':'1','b':['1','1']}", await server.Result("await", new { }));
         }
 
         [Fact]
@@ -190,6 +215,12 @@ namespace ZingySrv.Tests
 
             var jrpc = (await server.Result("jrpc", new { a = 4 }))["local"]["jrpc"];
             Same("{'params':{'a':4,'b':{'c':'lit'}}}", jrpc["Body"]["result"]);
+
+            // A JSON array, a 201 and an empty 204 are answers too.
+            Same("[1,2]", (await server.Result("http", new { url = AnswerOnce(200, "[1,2]"), body = "{}" }))["http"]["Body"]);
+            rest = (await server.Result("rest", new { url = AnswerOnce(201, "[7]"), a = 1 }))["local"]["rest"];
+            Assert.Equal((201, "[7]"), ((int)rest["StatusCode"], rest["Body"].ToString(Newtonsoft.Json.Formatting.None)));
+            Assert.Equal("", (string)(await server.Result("rest", new { url = AnswerOnce(204, ""), a = 1 }))["local"]["rest"]["Body"]);
         }
 
         [Fact]
@@ -209,7 +240,7 @@ namespace ZingySrv.Tests
             TestServices.Sql(@"DROP TABLE IF EXISTS sqlsrc, sqlcopy; CREATE TABLE sqlsrc (id INT PRIMARY KEY, name VARCHAR(20));
                 CREATE TABLE sqlcopy (name VARCHAR(20)); INSERT INTO sqlsrc VALUES (1, 'a'), (2, 'b'), (3, 'c');");
             var local = (await server.Result("sql", new { min = 1 }))["local"];
-            Same("[{'name':'table_0','rows':[{'id':2,'name':'b'},{'id':3,'name':'c'}]},{'name':'table_1','rows':[{'n':3}]}]", local["rows"]);
+            Same("[{'name':'table_0','rows':[{'id':2,'name':'b'},{'id':3,'name':'c'}]},{'name':'table_1','rows':[]},{'name':'table_2','rows':[{'n':3}]}]", local["rows"]);
             Assert.Equal("a", (string)local["name"]);
             Assert.Equal(2, (int)local["changed"]);
 
@@ -220,28 +251,45 @@ namespace ZingySrv.Tests
         [Fact]
         public async Task RabbitMqPutsGetsAllConsumesAndDeclaresTheQueue()
         {
-            var local = (await server.Result("mq", new { queue = "zq-" + Guid.NewGuid().ToString("N"), body = "{\"k\":1}" }))["local"];
-            Assert.Equal("c1", (string)local["one"]["CorrelationId"]);
-            Same("{'k':1}", local["one"]["Body"]);
-            Same("[{'Name':'h','Value':'hv'}]", local["one"]["Headers"]);
-            Assert.Equal(new[] { "c2" }, local["all"].Select(m => (string)m["CorrelationId"]));
-            Assert.Equal("c5", (string)local["consumed"]["CorrelationId"]);
-            Assert.Empty(local["rest"]);
-        }
-
-        [Fact]
-        public async Task ExchangesAreCreatedAndBound()
-        {
-            var dest = "zd-" + Guid.NewGuid().ToString("N");
-            var source = "zs-" + Guid.NewGuid().ToString("N");
-            await server.Result("exchange", new { dest, source });
-
+            // A message from elsewhere, with a header that is a number, is first in the queue.
+            var queue = "zq-" + Guid.NewGuid().ToString("N");
             var factory = new ConnectionFactory { Uri = new Uri((string)TestServices.Settings["rabbitmq"]) };
             using var connection = factory.CreateConnection();
             using var channel = connection.CreateModel();
-            var queue = channel.QueueDeclare().QueueName;
-            channel.QueueBind(queue, dest, "");
-            channel.BasicPublish(source, "", null, Encoding.UTF8.GetBytes("through"));
+            channel.QueueDeclare(queue, false, false, false);
+            var properties = channel.CreateBasicProperties();
+            properties.CorrelationId = "c0";
+            properties.Headers = new System.Collections.Generic.Dictionary<string, object> { ["n"] = 5 };
+            channel.BasicPublish("", queue, properties, Encoding.UTF8.GetBytes("{\"k\":0}"));
+
+            var local = (await server.Result("mq", new { queue, body = "{\"k\":1}" }))["local"];
+            Assert.Equal("c0", (string)local["one"]["CorrelationId"]);
+            Same("[{'Name':'n','Value':5}]", local["one"]["Headers"]);
+            Assert.Equal("c1", (string)local["all"].Single()["CorrelationId"]);
+            Same("{'k':1}", local["all"][0]["Body"]);
+            Same("[{'Name':'h','Value':'hv'}]", local["all"][0]["Headers"]);
+            Assert.Equal("c5", (string)local["consumed"]["CorrelationId"]);
+            // CONSUME leaves the messages of other receivers in the queue, in order.
+            Assert.Equal(new[] { "c2", "c3", "c4" }, local["rest"].Select(m => (string)m["CorrelationId"]));
+            Assert.Null(local["none"]);
+
+            // A body that is not JSON fails the GET and stays in the queue.
+            var plain = "zq-" + Guid.NewGuid().ToString("N");
+            await server.Error("mq", new { queue = plain, body = "plain" });
+            Assert.Equal(3u, channel.MessageCount(plain));
+        }
+
+        [Fact]
+        public async Task ExchangesAreCreatedAndQueuesBound()
+        {
+            var exchange = "zx-" + Guid.NewGuid().ToString("N");
+            var factory = new ConnectionFactory { Uri = new Uri((string)TestServices.Settings["rabbitmq"]) };
+            using var connection = factory.CreateConnection();
+            using var channel = connection.CreateModel();
+            var queue = channel.QueueDeclare("zq-" + Guid.NewGuid().ToString("N"), false, false, true).QueueName;
+            await server.Result("exchange", new { exchange, queue });
+
+            channel.BasicPublish(exchange, "", null, Encoding.UTF8.GetBytes("through"));
             BasicGetResult got = null;
             for (int i = 0; i < 50 && got == null; i++, await Task.Delay(100)) got = channel.BasicGet(queue, true);
             Assert.Equal("through", Encoding.UTF8.GetString(got.Body.ToArray()));
@@ -273,7 +321,7 @@ namespace ZingySrv.Tests
             foreach (var password in new[] { "nope", "SECRET" })
             {
                 var wrong = await ActivityServer.Call(client, "auth", new { }, auth: Basic("ann", password));
-                Same("{'userLogin':'ann','userIdentity':''}", wrong.reply["result"]["local"]);
+                Assert.Contains("Permission denied", (string)wrong.reply["error"]["message"]);
                 Assert.Equal("Bearer", wrong.response.Headers.GetValues("Authorization").Single());
             }
 

@@ -48,7 +48,15 @@ namespace ZingySrv.Tests
             CreateNodes();
             var nodes = Nodes().sortBy("name");
             Assert.Equal(new[] { "a", "b" }, Names(nodes.GetList("NONE", Values("kindid", "2"))));
-            Assert.Equal(new[] { "b", "other" }, Names(nodes.GetList("NONE", Values("weight$g$AND$>=", "3"))));
+            Assert.Equal(new[] { "a", "b" }, Names(nodes.GetList("NONE", Values("weight$g$AND$>=", "2", "weight$g$AND$<=", "3"))));
+            Assert.Equal(new[] { "b" }, Names(nodes.GetList("NONE", Values("weight$g", "3"))));
+            var unaliased = new Entity("ormnode", "", "id", "name");
+            unaliased.SetDB("MySqlConnector", TestServices.MySql);
+            Assert.Equal(new[] { "b" }, Names(unaliased.GetList("NONE", Values("weight", "3"))));
+            // Another database of the same provider gets a connection of its own.
+            var elsewhere = new Entity("ormnode", "n", "id", "name");
+            elsewhere.SetDB("MySqlConnector", TestServices.MySql + ";Database=zingynone");
+            Assert.ThrowsAny<Exception>(() => elsewhere.GetList("NONE", new NameValueCollection()));
 
             var kinds = new Entity("ormkind", "k", "id", "title");
             kinds.SetDB("MySqlConnector", TestServices.MySql);
@@ -93,14 +101,20 @@ namespace ZingySrv.Tests
             Assert.Equal("5", id);
             Assert.Equal(1, inserted.Rows[0]["res"]);
 
-            Assert.Equal(1, nodes.Set(Values("id", id, "name", "d")).Rows[0]["res"]);
+            Assert.Equal(1, nodes.Set(Values("name", "d", "id", id)).Rows[0]["res"]);
+            Assert.Equal(1, nodes.Set(Values("name", "e")).Rows[0]["res"]);
             nodes.Set(Values("id", id, "weight", "2"), "weight = weight + @weight");
             var row = nodes.setOutputFields("*").one(id).Rows[0];
             Assert.Equal(("d", 7), ((string)row["name"], Convert.ToInt32(row["weight"])));
 
             Assert.Equal(1, nodes.Del(Values("name", "d")).Rows[0]["res"]);
             Assert.Equal(1, nodes.DelById("1").Rows[0]["res"]);
-            Assert.Equal(new[] { "a", "b", "other" }, Names(Nodes().sortBy("id").GetList("NONE", new NameValueCollection())));
+            // An entity whose key is not named id.
+            var byName = new Entity("ormnode", "n", "name", "id,name");
+            byName.SetDB("MySqlConnector", TestServices.MySql);
+            Assert.Equal("3", Convert.ToString(byName.one("b").Rows[0]["id"]));
+            Assert.Equal(1, byName.DelById("other").Rows[0]["res"]);
+            Assert.Equal(new[] { "a", "b", "e" }, Names(Nodes().sortBy("id").GetList("NONE", new NameValueCollection())));
         }
 
         [Fact]
@@ -147,7 +161,7 @@ namespace ZingySrv.Tests
 
             Assert.True(user.registration(Values("login", "ann@x", "password", CUser.GetMd5Hash("pw"), "email", "ann@x")));
             Assert.Equal(("1", ""), (registered, message));
-            Assert.False(user.registration(Values("login", "ann@x", "password", "x", "email", "ann@x")));
+            Assert.False(user.registration(Values("login", "ann@x", "password", "x", "email", "other@x")));
             Assert.Contains("ann@x", message);
             Assert.True(user.Exists("ann@x"));
             Assert.False(user.Exists("bob"));
@@ -174,6 +188,8 @@ namespace ZingySrv.Tests
             Assert.False(CUser.ValidateToken(token, "iss", "other", key));
             Assert.False(CUser.ValidateToken(token, "iss", "aud", key.ToUpperInvariant()));
             Assert.False(CUser.ValidateToken("not a token", "iss", "aud", key));
+            var expired = new JwtPayload("iss", "aud", new Claim[0], DateTime.UtcNow.AddHours(-2), DateTime.UtcNow.AddHours(-1));
+            Assert.False(CUser.ValidateToken(CUser.MakeJwt(expired, key), "iss", "aud", key));
 
             Assert.Equal("900150983cd24fb0d6963f7d28e17f72", CUser.GetMd5Hash("abc"));
 

@@ -46,6 +46,8 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
 						((dynamic)DataContext.Local).userLogin = b.username;
 						if (isAuthorization)
 							token = MakeJwt();
+						else
+							throw new Exception("Login or password not valid. Permission denied.");
 					}else{
 						if (ValidateJwt(aryHeader.Replace("Bearer ", "")))
 					{

@@ -23,7 +23,7 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
         {
             DSLCrudActivity bp = null;
             XmlSerializer ser = new XmlSerializer(typeof(DSLCrudActivity));
-            using (FileStream fs = new FileStream(filename, FileMode.OpenOrCreate))
+            using (FileStream fs = new FileStream(filename, FileMode.Open))
             {
                 bp = (DSLCrudActivity)ser.Deserialize(fs);
             }

@@ -23,7 +23,7 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
         {
             DSLEventActivity bp = null;
             XmlSerializer ser = new XmlSerializer(typeof(DSLEventActivity));
-            using (FileStream fs = new FileStream(filename, FileMode.OpenOrCreate))
+            using (FileStream fs = new FileStream(filename, FileMode.Open))
             {
                 bp = (DSLEventActivity)ser.Deserialize(fs);
             }

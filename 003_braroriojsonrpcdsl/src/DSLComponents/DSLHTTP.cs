@@ -68,7 +68,7 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
           resResponse["Body"] = new JValue(msg);
           break;
         case "JSON":
-          resResponse["Body"] = JObject.Parse(msg);
+          resResponse["Body"] = JToken.Parse(msg);
           break;
         case "XML":
           dynamic jXml = new JObject();

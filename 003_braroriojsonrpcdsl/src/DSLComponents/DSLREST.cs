@@ -37,7 +37,6 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
                     {
                         var msg = await result.Content.ReadAsStringAsync();
                         JObject response = new JObject();
-                        response["Body"] = JObject.Parse(msg);
                         status_ = (int)result.StatusCode;
                         response["StatusCode"] = status_;
                                                                 
@@ -72,6 +71,8 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
                                 throw new ApiException("Validation exception", status_, msg, headers_, null);
                             }
                             case 200:
+                            case 201:
+                            case 202:
                             case 204:
                                 break;
                             default:
@@ -79,6 +80,9 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
                                     "The HTTP status code of the response was not expected (" + status_ + ").",
                                     status_, msg, headers_, null);
                         }
+                        // The body is parsed once the status is known to be a success; it may be
+                        // empty, an object or an array.
+                        response["Body"] = string.IsNullOrEmpty(msg) ? new JValue(msg) : JToken.Parse(msg);
                     }
                     finally
                     {

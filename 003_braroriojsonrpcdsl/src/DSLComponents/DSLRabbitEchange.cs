@@ -83,7 +83,7 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
             {
                 using (var channel = rbmqConnect.CreateModel())
                 {
-                    channel.ExchangeBind(excangeName, queueName, queueName);
+                    channel.QueueBind(queueName, excangeName, queueName);
                 }
             }
         }

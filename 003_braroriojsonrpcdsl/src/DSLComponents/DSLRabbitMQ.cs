@@ -112,7 +112,7 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
             string szOutput = GetValue(this.Properties["Output"].Value);
             string szExchName = GetValue(this.Properties["Exchange"].Value) ?? "";
             string szQName = GetValue(this.Properties["Queue"].Value);
-            bool whenCancel = Boolean.Parse(this.Properties["WhenDataNullCancel"].Value ?? "");
+            bool whenCancel = Boolean.Parse(this.Properties["WhenDataNullCancel"].Value ?? "false");
             int limit = Int32.Parse(GetValue(this.Properties["limit"].Value));
             limit = (limit == 0) ? 1000 : limit;
 
@@ -133,9 +133,6 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
                     string resultString = Encoding.UTF8.GetString(ea.Body.ToArray());
                     var properties = ea.BasicProperties;
 
-
-                    model.BasicAck(ea.DeliveryTag, false);
-
                     dynamic resMSG = new JObject();
 
 
@@ -154,11 +151,13 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
                         {
                             dynamic header = new JObject();
                             header.Name = key;
-                            header.Value = Encoding.UTF8.GetString((byte[])properties.Headers[key]);
+                            header.Value = properties.Headers[key] is byte[] bytes ? (JToken)Encoding.UTF8.GetString(bytes) : JToken.FromObject(properties.Headers[key]);
                             ((JArray)resMSG.Headers).Add(header);
                         }
                     }
 
+                    // Acknowledged once read, so a message that cannot be read stays in the queue.
+                    model.BasicAck(ea.DeliveryTag, false);
                     dataRecords.Add(resMSG);
 
 
@@ -188,7 +187,7 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
             string szOutput = GetValue(this.Properties["Output"].Value);
             string szExchName = GetValue(this.Properties["Exchange"].Value) ?? "";
             string szQName = GetValue(this.Properties["Queue"].Value);
-            bool whenCancel = Boolean.Parse(this.Properties["WhenDataNullCancel"].Value ?? "");
+            bool whenCancel = Boolean.Parse(this.Properties["WhenDataNullCancel"].Value ?? "false");
 
             int iTimeOut = Int32.Parse(GetValue(this.Properties["consumetimeout"].Value));
 
@@ -201,9 +200,11 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
 
             using (IModel channel = rbmqConnect.CreateModel())
             {
-                // В коде нужно указать только что получилось лимит в 1 сообщение (так как я не устанавливал никакого лимита по количеству сообщений)
+                // No limit on unacknowledged messages, so that the consumer sees past messages of
+                // other receivers; those stay unacknowledged and go back to the queue when the
+                // channel closes.
                 uint prefetchSize = 0;
-                ushort prefetchCount = 1;
+                ushort prefetchCount = 0;
                 bool isGlobal = false;
                 channel.BasicQos(prefetchSize, prefetchCount, isGlobal);
 
@@ -216,7 +217,7 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
 
                     var resultString = Encoding.UTF8.GetString(body);
 
-                    if (properties.CorrelationId.Equals(corelId)) {
+                    if (string.Equals(properties.CorrelationId, corelId)) {
 
                         dynamic resMSG = new JObject();
 
@@ -235,7 +236,7 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
                             {
                                 dynamic header = new JObject();
                                 header.Name = key;
-                                header.Value = Encoding.UTF8.GetString((byte[])properties.Headers[key]);
+                                header.Value = properties.Headers[key] is byte[] bytes ? (JToken)Encoding.UTF8.GetString(bytes) : JToken.FromObject(properties.Headers[key]);
                                 ((JArray)resMSG.Headers).Add(header);
 
                             }
@@ -251,7 +252,7 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
                     }
                     else
                     {
-                        channel.BasicNack(ea.DeliveryTag, false, false);
+                        // Left unacknowledged for its own receiver.
                     }
                 };
 
@@ -275,7 +276,7 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
             string szOutput = GetValue(this.Properties["Output"].Value);
             string szExchName = GetValue(this.Properties["Exchange"].Value) ?? "";
             string szQName = GetValue(this.Properties["Queue"].Value);
-            bool whenCancel = Boolean.Parse(this.Properties["WhenDataNullCancel"].Value ?? "");
+            bool whenCancel = Boolean.Parse(this.Properties["WhenDataNullCancel"].Value ?? "false");
 
             using (IModel model = rbmqConnect.CreateModel())
             {
@@ -287,12 +288,11 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
                     logger?.Log(Microsoft.Extensions.Logging.LogLevel.Debug, "Queue is empty " + szQName + " !!! " + this.DisplayName + ":" + this.id + ":" + this.GetType().FullName.ToString());
                     return;
                 }
+                if (ea == null)
+                    return;
 
                 string resultString = Encoding.UTF8.GetString(ea.Body.ToArray());
                 var properties = ea.BasicProperties;
-
-                
-                model.BasicAck(ea.DeliveryTag, false);
 
                 dynamic resMSG = new JObject();
 
@@ -312,11 +312,14 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
                     {
                         dynamic header = new JObject();
                         header.Name = key;
-                        header.Value = Encoding.UTF8.GetString((byte[])properties.Headers[key]);
+                        header.Value = properties.Headers[key] is byte[] bytes ? (JToken)Encoding.UTF8.GetString(bytes) : JToken.FromObject(properties.Headers[key]);
                         ((JArray)resMSG.Headers).Add(header);
 
                     }
                 }
+
+                // Acknowledged once read, so a message that cannot be read stays in the queue.
+                model.BasicAck(ea.DeliveryTag, false);
 
                 logger?.Log(Microsoft.Extensions.Logging.LogLevel.Debug, $"{this.DisplayName}:{szOutput}:{resMSG}");
 
@@ -360,7 +363,7 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
                 if (!String.IsNullOrEmpty(this.ProcessId)) basicProperties.AppId = this.ProcessId;
                 if (!String.IsNullOrEmpty(corelId)) basicProperties.CorrelationId = corelId;
 
-                if (Int32.Parse(expired) > 0)
+                if (Int32.TryParse(expired, out int ttl) && ttl > 0)
                 {
                     basicProperties.Expiration = expired;
                 }

@@ -70,7 +70,9 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
             {
                 foreach (Match mValue in ss)
                 {
-                    dt.Columns.Add(mValue.Value.Replace("{$", "$").Replace("$}", ""));
+                    // A value used more than once in the expression has one column.
+                    if (!dt.Columns.Contains(mValue.Value.Replace("{$", "$").Replace("$}", "")))
+                        dt.Columns.Add(mValue.Value.Replace("{$", "$").Replace("$}", ""));
                 }
                 var dr = dt.NewRow();
                 foreach (Match mValue in ss)

@@ -90,7 +90,7 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
         {
             // smtp client work
             string[] arr = Server.Split(':');
-            SmtpClient smtp = new SmtpClient(arr[0], int.Parse(arr[1]));
+            using SmtpClient smtp = new SmtpClient(arr[0], arr.Length > 1 ? int.Parse(arr[1]) : 25);
             smtp.SendCompleted += new SendCompletedEventHandler(SendCompletedCallback);
             smtp.Credentials = new NetworkCredential(User, Password);
             smtp.EnableSsl = EnableSsl;
@@ -100,7 +100,7 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
         {
             // smtp client work
             string[] arr = Server.Split(':');
-            SmtpClient smtp = new SmtpClient(arr[0], int.Parse(arr[1]));
+            using SmtpClient smtp = new SmtpClient(arr[0], arr.Length > 1 ? int.Parse(arr[1]) : 25);
             smtp.SendCompleted += new SendCompletedEventHandler(SendCompletedCallback);
             smtp.Credentials = new NetworkCredential(User, Password);
             smtp.EnableSsl = EnableSsl;

@@ -74,6 +74,7 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
       else if (base.DataSource.ToLower().Contains("$.settings."))
       {
         JObject settings = (JObject)this.binContainer.GetValue(xdatasource[2]);
+        ProviderName = (string)settings["ProviderName"];
         DataSource = ((JToken)settings).SelectToken($"$.{xdatasource[3]}").ToString();
       }
       else if (base.DataSource.ToLower().Contains("$."))
@@ -97,17 +98,25 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
       else
         cn = (DbConnection)binContainer.ResourcePop(this.ConnectionString, base.ProcessId, new ResourceCreate(this.CreateConnection));
 
-      switch (CommandType)
+      try
       {
-        case "QUERY":
-          ExecuteQuery(cn);
-          break;
-        case "SCALAR":
-          ExecuteScalar(cn);
-          break;
-        case "EXECNONQUERY":
-          ExecuteNonQuery(cn);
-          break;
+        switch (CommandType)
+        {
+          case "QUERY":
+            ExecuteQuery(cn);
+            break;
+          case "SCALAR":
+            ExecuteScalar(cn);
+            break;
+          case "EXECNONQUERY":
+            ExecuteNonQuery(cn);
+            break;
+        }
+      }
+      finally
+      {
+        // A flow event's connection is its own, not the pool's.
+        if (base.IsFlowEvent) cn.Close();
       }
     }
 
@@ -130,7 +139,7 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
           if (base.IsFlowEvent)
           {
             DSLBaseActivity[] outputBranch = base.Next;
-            while (dr.HasRows)
+            do
             {
               var columns = Enumerable.Range(0, dr.FieldCount).Select(dr.GetName).ToList();
               while (dr.Read())
@@ -150,15 +159,16 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
                 if (this.OnExecuteByEvent == null) throw new Exception("Not defined OnExecuteByEcent");
 
               }
-                numtable++;dr.NextResult();
-            }
+                numtable++;
+            } while (dr.NextResult());
             this.DataContext.IsCancel = true;
           }
           else
           {
             JArray tables = new JArray();
 
-            while (dr.HasRows)
+            // Every result set is read, an empty one too.
+            do
             {
               // Для структурированного вывода информации создается массив объектов, каждый объект в
               // поле rows содержит объекты - строки, в собственных полях строим значения строки таблицы.
@@ -191,8 +201,8 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
                 ((JArray)table["rows"]).Add(row);
 
               }
-              numtable++;dr.NextResult();
-            }
+              numtable++;
+            } while (dr.NextResult());
 
             this.DataContext.SetValue(Output, tables, typeOfContext.local);
 

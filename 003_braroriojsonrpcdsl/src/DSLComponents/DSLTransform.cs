@@ -103,7 +103,7 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
         private JObject XML2Json(string path)
         {
             dynamic json = this.DataContext.GetJToken(path);
-            var resultBody = string.Empty;
+            var resultBody = "{}";
             if (json.bodytype == "xml")
             {
                 XmlDocument document = new XmlDocument();

@@ -25,7 +25,7 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
       DSLWSActivity res = null;
       var serializer = new XmlSerializer(typeof(DSLWSActivity));
 
-      using (Stream writer = new FileStream(filename, FileMode.OpenOrCreate))
+      using (Stream writer = new FileStream(filename, FileMode.Open))
       {
         res = (DSLWSActivity) serializer.Deserialize(writer);
       }

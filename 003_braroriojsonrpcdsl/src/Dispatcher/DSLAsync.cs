@@ -60,7 +60,7 @@ namespace brarorio.jsonrpc.dsl.Dispatcher
       catch (Exception ex)
       {
         IsError = true;
-        Error = ex.StackTrace;
+        Error = ex.ToLogString(Environment.StackTrace);
       }
 
       logger?.Log(LogLevel.Information, GetType().FullName.ToString() + DisplayName + ":" + id + " - end");

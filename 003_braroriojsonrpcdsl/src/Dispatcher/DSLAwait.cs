@@ -33,6 +33,8 @@ namespace brarorio.jsonrpc.dsl.Dispatcher
                     {
                         item = nexts[0];
                     }
+                    else
+                        break;
                     idx++;
                 } while (idx < count);
 

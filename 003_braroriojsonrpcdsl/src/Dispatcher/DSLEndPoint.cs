@@ -24,10 +24,12 @@ namespace brarorio.jsonrpc.dsl.Dispatcher
         item.Measure = Measure;
         item.Execute(context);
         var nexts = item.Next;
-        if (nexts != null)
+        if (nexts != null && nexts.Length > 0)
           item = nexts[0];
+        else
+          item = null;
 
-      } while (item != null && (!item.IsError && !item.IsFinish));
+      } while (item != null && (!context.IsError && !item.IsFinish));
     }
 
     public void Serialize(string filename)
@@ -44,7 +46,7 @@ namespace brarorio.jsonrpc.dsl.Dispatcher
       DSLEndPoint res = null;
       var serializer = new XmlSerializer(typeof(DSLEndPoint));
 
-      using (Stream writer = new FileStream(filename, FileMode.OpenOrCreate))
+      using (Stream writer = new FileStream(filename, FileMode.Open))
       {
         res = (DSLEndPoint) serializer.Deserialize(writer);
       }

@@ -45,6 +45,8 @@ namespace brarorio.jsonrpc.dsl.Dispatcher
                                 item = nexts[0];
                             else
                             {
+                                // An asynchronous step goes on by itself; the flow stops here.
+                                item = null;
                             }
                         }
                         else
@@ -91,7 +93,8 @@ namespace brarorio.jsonrpc.dsl.Dispatcher
                             item = nexts[0];
                         else
                         {
-
+                            // An asynchronous step goes on by itself; the flow stops here.
+                            item = null;
                         }
                     }
                     else
@@ -101,7 +104,7 @@ namespace brarorio.jsonrpc.dsl.Dispatcher
             catch (Exception ex)
             {
                 newContext.IsError = true;
-                newContext.MessageError = ex.StackTrace;
+                newContext.MessageError = ex.Message + " => " + ex.StackTrace;
             };
             logger?.LogInformation(DisplayName + ":" + id + " - end");
         }

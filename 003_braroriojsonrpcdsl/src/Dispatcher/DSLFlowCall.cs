@@ -80,7 +80,7 @@ namespace brarorio.jsonrpc.dsl.Dispatcher
             }
             catch (Exception ex)
             {
-
+                throw;
             }
             finally {
                 using (var t = new DSLTimerContext("binContainer.Push " + val.Value, logger))

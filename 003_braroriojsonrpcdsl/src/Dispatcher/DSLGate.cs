@@ -53,7 +53,9 @@ namespace brarorio.jsonrpc.dsl.Dispatcher
                 {
                     item = item.Next[0];
                 }
-            } while (item != null && !item.IsError && !item.IsFinish);
+                else
+                    item = null;
+            } while (item != null && !context.IsError && !item.IsFinish);
         }
 
         public override void Load(string path)
@@ -77,7 +79,7 @@ namespace brarorio.jsonrpc.dsl.Dispatcher
             DSLGate ret = null;
             XmlSerializer ser = new XmlSerializer(typeof(DSLGate));
 
-            using (FileStream fs = new FileStream(filename, FileMode.OpenOrCreate))
+            using (FileStream fs = new FileStream(filename, FileMode.Open))
             {
                 ret = (DSLGate)ser.Deserialize(fs);
             }

@@ -51,15 +51,15 @@ namespace brarorio.jsonrpc.dsl.identity
             string msgerr = string.Empty;
             DataTable dt = null;
             bool result = false;
-            if (!Exists(param["email"]))
+            if (!Exists(param["login"]))
             {
                 try
                 {
                     dt = user.Set(param);
                 }
-                catch
+                catch (Exception ex)
                 {
-                    msgerr= "Произошла ошибка во время регистрации";
+                    msgerr= "Произошла ошибка во время регистрации: " + ex.Message;
                 }
 
                 if (dt != null && dt.Rows.Count > 0)
@@ -67,7 +67,7 @@ namespace brarorio.jsonrpc.dsl.identity
                     resp = $"{dt.Rows[0]["id"]}";
                     result = true;
                 }
-                else
+                else if (string.IsNullOrEmpty(msgerr))
                 {
                     msgerr = "Не удалось зарегистрировать пользователя";
                 }
@@ -178,7 +178,7 @@ namespace brarorio.jsonrpc.dsl.identity
         {
             return new TokenValidationParameters()
             {
-                ValidateLifetime     = false, // Because there is no expiration in the generated token
+                ValidateLifetime     = true, // The generated token expires after its lifetime
                 ValidateAudience     = true,
                 ValidateIssuer       = true,
                 ValidIssuer          = iis,

@@ -74,15 +74,17 @@ namespace ormlite
 
         public static DbConnection getConnection(string providerName, string connectionstring)
         {
-            if(cnlist[providerName]!=null)
+            // One connection for each provider and connection string.
+            string key = providerName + "|" + connectionstring;
+            if(cnlist[key]!=null)
             {
-                return (DbConnection)cnlist[providerName];
+                return (DbConnection)cnlist[key];
             }else{
                 DbProviderFactory dbFac = DbProviderFactories.GetFactory(providerName);
                 DbConnection cn = dbFac.CreateConnection();
                 cn.ConnectionString = connectionstring;
-                cnlist[providerName] = cn;
-                return (DbConnection) cnlist[providerName];
+                cnlist[key] = cn;
+                return (DbConnection) cnlist[key];
             }
 
         }
@@ -94,9 +96,10 @@ namespace ormlite
 
         public static void setCurrentConnect(string providerName, string connectionstring)
         {
-            if (cnlist[providerName] != null)
+            string key = providerName + "|" + connectionstring;
+            if (cnlist[key] != null)
             {
-                currentProvider.connection = (DbConnection)cnlist[providerName];
+                currentProvider.connection = (DbConnection)cnlist[key];
                 currentProvider.dbFactory = DbProviderFactories.GetFactory(providerName);
                 currentProvider.ProviderName = providerName;
             }
@@ -105,7 +108,7 @@ namespace ormlite
                 DbProviderFactory dbFac = DbProviderFactories.GetFactory(providerName);
                 DbConnection cn = dbFac.CreateConnection();
                 cn.ConnectionString = connectionstring;
-                cnlist[providerName] = cn;
+                cnlist[key] = cn;
                 currentProvider.connection = cn;
                 currentProvider.dbFactory = dbFac;
                 currentProvider.ProviderName = providerName;
@@ -244,7 +247,7 @@ namespace ormlite
 
         public Entity addExists(Entity entity, ArrayList aByFields, bool bNot)
         {
-          if(aExists[entity.entityname]!=null)
+          if(aExists[entity.entityname]==null)
           {
             SortedList ent = new SortedList();
             ent["entity"] = entity;
@@ -303,7 +306,7 @@ namespace ormlite
             ar["res"] = ires;
             if (bIdentity)
             {
-                DbCommand cn_idcmd = cndb.CreateCommand();                
+                using DbCommand cn_idcmd = cndb.CreateCommand();                
                 cn_idcmd.Transaction = DataBaseConnect.ActiveTransaction != null ? DataBaseConnect.ActiveTransaction : null;
                 cn_idcmd.CommandText = sIdentity;
                 object id = cn_idcmd.ExecuteScalar();
@@ -338,7 +341,7 @@ namespace ormlite
         public DataTable one(string id)
         {
           NameValueCollection aparams = new NameValueCollection();
-          aparams["id"] = id;
+          aparams[pk] = id;
           return Query(getSql("NONE", aparams));
         }
 
@@ -352,8 +355,8 @@ namespace ormlite
                 string[] leftright = aTreeLeft.Split(new char[]{','});
                 sRootId = string.IsNullOrEmpty(rootid) ? string.Format(" AND {0}_1.{1} = 1 ", alias(), leftright[2]) : string.Format(" AND {0}_1.{1}=@treerootid ", alias(), this.pk);
                 sql_cmd = " select ";
-                sql_cmd = sql_cmd + makeoutputfields("") + " from " + entityname + " as " + _alias+"_1 \n\t";
-                sql_cmd = sql_cmd + " inner join " + entityname + " as " + _alias + " on ( ";
+                sql_cmd = sql_cmd + makeoutputfields("") + " from " + entityname + " as " + alias()+"_1 \n\t";
+                sql_cmd = sql_cmd + " inner join " + entityname + " as " + alias() + " on ( ";
                 sql_cmd = sql_cmd + alias() + "." + leftright[0] + " >= " + alias() + "_1." + leftright[0] + " AND " + alias() + "." + leftright[1] + " <= " + alias() + "_1." + leftright[1];
                 sql_cmd = sql_cmd + " ) ";
                 sql_cmd = sql_cmd + " \n\t" + this.makewhere(ref cmd,new NameValueCollection(),this.aFilter) + "  \n\t" + sRootId + " " + makesort();
@@ -405,7 +408,7 @@ namespace ormlite
         public DataTable DelById(string id)
         {
           NameValueCollection aparams = new NameValueCollection();
-          aparams["id"] =  id;
+          aparams[pk] =  id;
           return Del(aparams);
         }
        
@@ -432,7 +435,7 @@ namespace ormlite
             DbCommand sql = this.dbFactory.CreateCommand();
              
             int total = afields.Count-1;
-            if (total <= 0) return null;
+            if (total < 0) return null;
             int count = 0;
            
             foreach (string key in afields)
@@ -447,8 +450,9 @@ namespace ormlite
                ++count;
             }
 
-            fls = fls + " ) ";
-            vals = vals + " )";
+            // A key that comes last leaves a separator behind.
+            fls = fls.TrimEnd(',', ' ') + " ) ";
+            vals = vals.TrimEnd(',', ' ') + " )";
             sql_cmd = sql_cmd + fls + vals;
             sql.CommandText = sql_cmd;
 
@@ -479,6 +483,8 @@ namespace ormlite
                     }
                     ++count;
                 }
+                // A key that comes last leaves a separator behind.
+                sql_cmd = sql_cmd.TrimEnd(',', ' ');
             }
             else
             {
@@ -545,7 +551,7 @@ namespace ormlite
                    foreach (string tmp in jfields)
                    {
                        SortedList jentity = (SortedList)aJoin[tmp];
-                       Entity en = (Entity)jentity["entity"];
+                       Entity en = (Entity)jentity?["entity"];
                        if (en != null && !string.IsNullOrEmpty(en.aOutFields))
                        {
                            ofields = ofields + "," + en.makeoutputfields("");
@@ -590,8 +596,12 @@ namespace ormlite
         private string makewhereparam(ref DbCommand cmd, string key, string value)
         {
             string[] fields = key.Split(new char[]{'$'});
+            // A key with fewer parts takes the default group operator and comparison.
+            if (fields.Length > 1 && fields.Length < 4) Array.Resize(ref fields, 4);
             string csql = string.Empty;
             string sPram = fields[0];
+            // A field that is already a parameter, e.g. both ends of a range, gets a parameter of its own.
+            if (cmd.Parameters.Contains("@" + sPram)) sPram = sPram + cmd.Parameters.Count;
             fields[0] = fields[0].Contains(".") ? fields[0] : string.Format("{0}.{1}", alias(), fields[0]);
             AddToDbCommand(ref cmd, sPram, value);
 
@@ -704,7 +714,7 @@ namespace ormlite
             string sql_cmd = string.Empty;
 
             sql_cmd = " select ";
-            sql_cmd = sql_cmd + makeoutputfields(type)+" from "+ string.Format("{0} as {1} \n\t", entityname,_alias);
+            sql_cmd = sql_cmd + makeoutputfields(type)+" from "+ string.Format("{0} as {1} \n\t", entityname,alias());
             sql_cmd = sql_cmd + makejoin(type) + " \n\t" + makewhere(ref sqlcmd, aparams, aFilter) + " \n\t " + makeexists();
             sql_cmd += makegroupby();
             sql_cmd += makesort();
