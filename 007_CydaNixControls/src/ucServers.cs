@@ -284,16 +284,17 @@ namespace CydaNix.Controls
             si.Arguments = arguments;
             si.WindowStyle = ProcessWindowStyle.Minimized;
 
-            var p = new Process
+            using (var p = new Process
             {
                 StartInfo = si
-            };
+            })
+            {
+                p.Start();
 
-            p.Start();
+                Thread.Sleep(5000);
 
-            Thread.Sleep(5000);
-
-            return p.HasExited ? 0 : 1;
+                return p.HasExited ? 0 : 1;
+            }
         }
 
         
