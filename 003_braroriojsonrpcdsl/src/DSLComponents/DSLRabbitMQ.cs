@@ -151,7 +151,7 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
                         {
                             dynamic header = new JObject();
                             header.Name = key;
-                            header.Value = properties.Headers[key] is byte[] bytes ? (JToken)Encoding.UTF8.GetString(bytes) : JToken.FromObject(properties.Headers[key]);
+                            header.Value = HeaderValue(properties.Headers[key]);
                             ((JArray)resMSG.Headers).Add(header);
                         }
                     }
@@ -236,7 +236,7 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
                             {
                                 dynamic header = new JObject();
                                 header.Name = key;
-                                header.Value = properties.Headers[key] is byte[] bytes ? (JToken)Encoding.UTF8.GetString(bytes) : JToken.FromObject(properties.Headers[key]);
+                                header.Value = HeaderValue(properties.Headers[key]);
                                 ((JArray)resMSG.Headers).Add(header);
 
                             }
@@ -312,7 +312,7 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
                     {
                         dynamic header = new JObject();
                         header.Name = key;
-                        header.Value = properties.Headers[key] is byte[] bytes ? (JToken)Encoding.UTF8.GetString(bytes) : JToken.FromObject(properties.Headers[key]);
+                        header.Value = HeaderValue(properties.Headers[key]);
                         ((JArray)resMSG.Headers).Add(header);
 
                     }
@@ -379,6 +379,14 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
                 }
 
             }
+        }
+
+        /// <summary>
+        /// A header's value: a byte string as text, anything else (a number, a table of the broker) as JSON.
+        /// </summary>
+        private static JToken HeaderValue(object value)
+        {
+            return value is byte[] bytes ? Encoding.UTF8.GetString(bytes) : JToken.FromObject(value);
         }
 
         private void InitMsgHeaders(IBasicProperties basicProperties)

@@ -71,8 +71,9 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
                 foreach (Match mValue in ss)
                 {
                     // A value used more than once in the expression has one column.
-                    if (!dt.Columns.Contains(mValue.Value.Replace("{$", "$").Replace("$}", "")))
-                        dt.Columns.Add(mValue.Value.Replace("{$", "$").Replace("$}", ""));
+                    string column = mValue.Value.Replace("{$", "$").Replace("$}", "");
+                    if (!dt.Columns.Contains(column))
+                        dt.Columns.Add(column);
                 }
                 var dr = dt.NewRow();
                 foreach (Match mValue in ss)
