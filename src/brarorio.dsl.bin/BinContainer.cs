@@ -47,8 +47,7 @@ namespace brarorio.dsl.bin
             {
                 TypeNameHandling = TypeNameHandling.Auto
             };
-            var res = JsonConvert.DeserializeObject<BinContainer>(File.ReadAllText(path), settings);
-            return res;
+            return JsonConvert.DeserializeObject<BinContainer>(File.ReadAllText(path), settings);
         }
 
         public static BinContainer DeserializeAsBson(string path)
@@ -88,12 +87,11 @@ namespace brarorio.dsl.bin
         {
             foreach (var flowKey in FlowSet.Keys)
             {
-                var stak = new ConcurrentStack<DSLFlow>();
-                mnPooling[flowKey] = stak;
+                var stack = new ConcurrentStack<DSLFlow>();
+                mnPooling[flowKey] = stack;
                 for (int i = 0; i < 20; i++)
                 {
-                    var flow = this.FlowSet[flowKey].GetDeepClone<DSLFlow>();
-                    stak.Push(flow);
+                    stack.Push(this.FlowSet[flowKey].GetDeepClone<DSLFlow>());
                 }
             }
         }
@@ -129,8 +127,7 @@ namespace brarorio.dsl.bin
             }
             else
             {
-                var stak = new ConcurrentStack<DSLFlow>();
-                mnPooling[flowKey] = stak;
+                mnPooling[flowKey] = new ConcurrentStack<DSLFlow>();
                 flow = this.FlowSet[flowKey].GetDeepClone<DSLFlow>();
             }
             return flow;
@@ -179,8 +176,7 @@ namespace brarorio.dsl.bin
                                     var val = sEnv.SelectToken("$.table[?(@.name=='" + jAr.Properties().First().Name + "')].value");
                                     if (val is JValue)
                                     {
-                                        var rrr = jAr.Properties().First().Value;
-                                        (val as JValue).Value = (rrr as JValue).Value;
+                                        (val as JValue).Value = (jAr.Properties().First().Value as JValue).Value;
                                     }
                                 }
                             }
@@ -229,20 +225,20 @@ namespace brarorio.dsl.bin
         }
         void Connectors()
         {
-            var rr = FindDslConnectors();
+            var connectorTypes = FindDslConnectors();
             foreach (var item in this.Environment.Keys)
             {
                 JObject sEnvBody = this.Environment[item];
                 if (sEnvBody["ConnectionType"] != null && sEnvBody["ConnectionType"].ToString().Equals("MQ"))
                     if (!string.IsNullOrEmpty(sEnvBody["ProviderName"].ToString()))
                     {
-                        var sprovidername = sEnvBody["ProviderName"].Value<string>();
-                        var constr = sEnvBody["ConnectionString"].Value<string>();
-                        var su = rr.Find(e => e.Name.Equals(sprovidername));
-                        if (su != null)
+                        var providerName = sEnvBody["ProviderName"].Value<string>();
+                        var connectionString = sEnvBody["ConnectionString"].Value<string>();
+                        var connectorType = connectorTypes.Find(e => e.Name.Equals(providerName));
+                        if (connectorType != null)
                         {
-                            var conin = su.GetMethod("Instance").Invoke(null, null);
-                            if (conin == null)
+                            var connector = connectorType.GetMethod("Instance").Invoke(null, null);
+                            if (connector == null)
                             {
                                 continue;
                             }
@@ -251,7 +247,7 @@ namespace brarorio.dsl.bin
                             {
                                 for (int i = 0; i < 10; i++)
                                 {
-                                    resourcemanager.InternalPush(constr, ((IDSLConnector)conin).CreateConnection(constr));
+                                    resourcemanager.InternalPush(connectionString, ((IDSLConnector)connector).CreateConnection(connectionString));
                                 }
                             }
                             catch (Exception ex)
@@ -330,11 +326,11 @@ namespace brarorio.dsl.bin
             {
                 if (processPool.ContainsKey(processid))
                 {
-                    var rr = processPool[processid];
+                    var processResources = processPool[processid];
                     object res = null;
-                    foreach (var key in rr.Keys)
+                    foreach (var key in processResources.Keys)
                     {
-                        if (rr.TryRemove(key, out res))
+                        if (processResources.TryRemove(key, out res))
                         {
                             this.InternalPush(key, res);
                         }
