@@ -26,7 +26,7 @@ namespace ZingySrv.Tests
         public ActivityServer()
         {
             TestServices.Sql("DROP TABLE IF EXISTS mnuser, mnrole, mnuserrole, mnregobject, mnroleright;"
-                + File.ReadAllText(Path.Combine(ServerHost.RepoRoot, "003_braroriojsonrpcdsl", "src", "identity", "identity.sql"))
+                + File.ReadAllText(Path.Combine(ServerHost.RepoRoot, "src", "brarorio.jsonrpc.dsl", "identity", "identity.sql"))
                 + "INSERT INTO mnuser (login, password) VALUES ('ann', 'secret');");
             var root = ServerHost.NewContentRoot("activities.dat", Url);
             var flows = JObject.Parse(File.ReadAllText(Path.Combine(root, "zingy.dat")))["FlowSet"].Children<JProperty>().Select(p => p.Name);

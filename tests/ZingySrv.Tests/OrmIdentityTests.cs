@@ -154,7 +154,7 @@ namespace ZingySrv.Tests
         public void UserRegistersLogsInAndReadsItsRoles()
         {
             TestServices.Sql("DROP TABLE IF EXISTS mnuser, mnrole, mnuserrole, mnregobject, mnroleright;"
-                + File.ReadAllText(Path.Combine(ServerHost.RepoRoot, "003_braroriojsonrpcdsl", "src", "identity", "identity.sql")));
+                + File.ReadAllText(Path.Combine(ServerHost.RepoRoot, "src", "brarorio.jsonrpc.dsl", "identity", "identity.sql")));
             var user = new CUser("MySqlConnector", TestServices.MySql);
             string registered = null, message = null;
             user.onregistration = (id, msg) => (registered, message) = (id, msg);
