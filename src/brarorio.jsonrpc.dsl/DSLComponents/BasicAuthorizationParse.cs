@@ -16,9 +16,9 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
 
             string sCredentialsPair = Encoding.UTF8.GetString(Convert.FromBase64String(sBase64Token));
 
-            string[] citizens = sCredentialsPair.Split(new char[] { ':' }, 2);
-            username = citizens[0];
-            password = citizens[1];
+            string[] credentials = sCredentialsPair.Split(new char[] { ':' }, 2);
+            username = credentials[0];
+            password = credentials[1];
         }
 
         /// <summary>

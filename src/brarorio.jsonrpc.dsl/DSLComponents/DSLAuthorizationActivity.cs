@@ -20,9 +20,7 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
             method = Properties["Method"];
             if (user == null && ((dynamic)context.Environment).identityProviderOn.Value)
             {
-                CUser user;
                 user = new CUser(((dynamic)context.Environment).identityProvider.provider.Value, ((dynamic)context.Environment).identityProvider.connectionString.Value);
-                this.user = user;
             }
             if (method == null)
             {
@@ -37,22 +35,22 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
             {
                 string token;  token = "";
                 if (context.httpContext.Request.Headers.Keys.Contains("Authorization") ){
-					string aryHeader; aryHeader = String.Format("{0}",context.httpContext.Request.Headers["Authorization"]);
-					if (aryHeader.Contains("Basic") ){
-					BasicAuthorizationParse b;  b = new BasicAuthorizationParse(aryHeader);
+					string authorizationHeader; authorizationHeader = String.Format("{0}",context.httpContext.Request.Headers["Authorization"]);
+					if (authorizationHeader.Contains("Basic") ){
+					BasicAuthorizationParse credentials;  credentials = new BasicAuthorizationParse(authorizationHeader);
 
                         bool isAuthorization;
-                        isAuthorization = Authorization(b.username, b.password);
-						((dynamic)DataContext.Local).userLogin = b.username;
+                        isAuthorization = Authorization(credentials.username, credentials.password);
+						((dynamic)DataContext.Local).userLogin = credentials.username;
 						if (isAuthorization)
 							token = MakeJwt();
 						else
 							throw new Exception("Login or password not valid. Permission denied.");
 					}else{
-						if (ValidateJwt(aryHeader.Replace("Bearer ", "")))
+						if (ValidateJwt(authorizationHeader.Replace("Bearer ", "")))
 					{
 					JwtSecurityTokenHandler tokenHandler; tokenHandler = new JwtSecurityTokenHandler();
-					JwtSecurityToken jwtSecurityToken; jwtSecurityToken = tokenHandler.ReadJwtToken(aryHeader.Replace("Bearer ", ""));
+					JwtSecurityToken jwtSecurityToken; jwtSecurityToken = tokenHandler.ReadJwtToken(authorizationHeader.Replace("Bearer ", ""));
 						foreach (Claim c in jwtSecurityToken.Claims)
 						{
 							if ( c.Type.Equals("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier")){

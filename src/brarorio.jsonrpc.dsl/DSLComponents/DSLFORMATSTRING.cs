@@ -38,16 +38,16 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
 
         private List<object> GetParams()
         {
-            var ids = new List<object>();
-            var mnTable = Properties["Params"];
+            var values = new List<object>();
+            var paramsField = Properties["Params"];
             if (Properties["Params"].Values.Count > 0)
             {
-                foreach (mnField par in mnTable.Values.Values)
+                foreach (mnField par in paramsField.Values.Values)
                 {
-                    ids.Add(GetValue(par.Values["Value"].Value));
+                    values.Add(GetValue(par.Values["Value"].Value));
                 }
             }
-            return ids;
+            return values;
         }
 
     }

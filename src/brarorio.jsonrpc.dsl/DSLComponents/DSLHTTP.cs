@@ -56,10 +56,10 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
 
       foreach (var header in response.Headers)
       {
-        var th = new JObject();
-        th["Key"] = header.Key;
-        th["Value"] = new JArray(header.Value.ToArray());
-        ((JArray) resResponse["Headers"]).Add(th);
+        var headerItem = new JObject();
+        headerItem["Key"] = header.Key;
+        headerItem["Value"] = new JArray(header.Value.ToArray());
+        ((JArray) resResponse["Headers"]).Add(headerItem);
       }
 
       switch (parseMethod)
@@ -81,9 +81,8 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
           break;
       }
 
-      object res = resResponse;
-      logger?.LogDebug($"{DisplayName} => {sPath} value: {res}");
-      context.SetValue(sPath, res, typeOfContext.EnvContext);
+      logger?.LogDebug($"{DisplayName} => {sPath} value: {resResponse}");
+      context.SetValue(sPath, resResponse, typeOfContext.EnvContext);
     }
 
     private HttpRequestMessage RequestMake()

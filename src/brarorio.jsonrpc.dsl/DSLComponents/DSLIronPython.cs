@@ -34,7 +34,7 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
 				source = engine.CreateScriptSourceFromString(sscript).Compile();
 			}
 			SetValuesScope(scope);
-			var result = source.Execute(scope);
+			source.Execute(scope);
 			DataContext.SetValue(sout, GetValuesScope(scope), typeOfContext.Result);
 		}
 		

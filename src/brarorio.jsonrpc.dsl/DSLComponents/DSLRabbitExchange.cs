@@ -76,30 +76,30 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
         void ExecuteBind(IConnection rbmqConnect)
         {
             string outputName = GetValue(Properties["Output"].Value); // Переменная для выходных данных процесса
-            string excangeName = (string)GetValue(Properties["Exchange"].Value) ?? "";
+            string exchangeName = (string)GetValue(Properties["Exchange"].Value) ?? "";
             string queueName = (string)GetValue(Properties["Queue"].Value);
 
-            if (!string.IsNullOrEmpty(excangeName))
+            if (!string.IsNullOrEmpty(exchangeName))
             {
                 using (var channel = rbmqConnect.CreateModel())
                 {
-                    channel.QueueBind(queueName, excangeName, queueName);
+                    channel.QueueBind(queueName, exchangeName, queueName);
                 }
             }
         }
         void ExecuteCreate(IConnection rbmqConnect)
         {
             string outputName = GetValue(Properties["Output"].Value); // Переменная для выходных данных процесса
-            string excangeName = (string)GetValue(Properties["Exchange"].Value) ?? "";
+            string exchangeName = (string)GetValue(Properties["Exchange"].Value) ?? "";
             bool durable = bool.Parse(GetValue(Properties["durable"].Value));
             bool autoDelete = bool.Parse(GetValue(Properties["autoDelete"].Value));
             string type = GetValue(Properties["type"].Value);
             string queueName = GetValue(Properties["Queue"].Value);
-            if (!string.IsNullOrEmpty(excangeName))
+            if (!string.IsNullOrEmpty(exchangeName))
             {
                 using (var channel = rbmqConnect.CreateModel())
                 {
-                    channel.ExchangeDeclare(excangeName, type, durable, autoDelete);
+                    channel.ExchangeDeclare(exchangeName, type, durable, autoDelete);
                 }
             }
         }

@@ -32,32 +32,30 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
                 Password = connectionUri.Password
             };
 
-            IConnection rbmqConnect = factory.CreateConnection();
-
-            return new objConnect<IConnection>(rbmqConnect);
+            return new objConnect<IConnection>(factory.CreateConnection());
 
         }
 
         private string GetResourceString()
         {
             string res = this.DataSource;
-            string[] _dsnArr = this.DataSource.Split(new char[] { '.' });
+            string[] dataSourceParts = this.DataSource.Split(new char[] { '.' });
             if (this.DataSource.ToLower().Contains("$.resource."))
             {
-                dynamic _dict_sourse = this.binContainer.GetValue(_dsnArr[2]);
-                res = _dict_sourse.ConnectionString;
+                dynamic source = this.binContainer.GetValue(dataSourceParts[2]);
+                res = source.ConnectionString;
             }
             else if (this.DataSource.ToLower().Contains("$.settings."))
             {
-                JObject _dict_sourse = (JObject)this.binContainer.GetValue(_dsnArr[2]);
+                JObject source = (JObject)this.binContainer.GetValue(dataSourceParts[2]);
 
-                res = _dict_sourse.SelectToken($"$.{_dsnArr[3]}").ToString();
+                res = source.SelectToken($"$.{dataSourceParts[3]}").ToString();
             }
             else if (this.DataSource.ToLower().Contains("$."))
             {
-                var _dict_sourse = this.DataContext.GetJValue(this.DataSource);
+                var source = this.DataContext.GetJValue(this.DataSource);
 
-                res = _dict_sourse.ToString();
+                res = source.ToString();
             }
 
             return res;
@@ -193,7 +191,7 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
 
             string szMessageType = GetValue(this.Properties["MessageType"].Value);
             string szMessageId = GetValue(this.Properties["MessageId"].Value);
-            string corelId = GetValue(this.Properties["CorrelationId"].Value);
+            string correlationId = GetValue(this.Properties["CorrelationId"].Value);
 
             
             var _consumerTag = Guid.NewGuid().ToString("D");
@@ -217,7 +215,7 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
 
                     var resultString = Encoding.UTF8.GetString(body);
 
-                    if (string.Equals(properties.CorrelationId, corelId)) {
+                    if (string.Equals(properties.CorrelationId, correlationId)) {
 
                         dynamic resMSG = new JObject();
 
@@ -337,7 +335,7 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
 
             string szMessageType = GetValue(this.Properties["MessageType"].Value);
             string szMessageId = GetValue(this.Properties["MessageId"].Value);
-            string corelId = GetValue(this.Properties["CorrelationId"].Value);
+            string correlationId = GetValue(this.Properties["CorrelationId"].Value);
 
             string expired = GetValue(this.Properties["Expiration"].Value);
 
@@ -361,7 +359,7 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
                 basicProperties.Type = szMessageType;
                 if (!String.IsNullOrEmpty(szMessageId)) basicProperties.MessageId = szMessageId;
                 if (!String.IsNullOrEmpty(this.ProcessId)) basicProperties.AppId = this.ProcessId;
-                if (!String.IsNullOrEmpty(corelId)) basicProperties.CorrelationId = corelId;
+                if (!String.IsNullOrEmpty(correlationId)) basicProperties.CorrelationId = correlationId;
 
                 if (Int32.TryParse(expired, out int ttl) && ttl > 0)
                 {
@@ -391,7 +389,7 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
 
         private void InitMsgHeaders(IBasicProperties basicProperties)
         {
-            var _serializableProperties = this.Properties["Headers"];
+            var headersField = this.Properties["Headers"];
 
             basicProperties.ClearHeaders();
 
@@ -402,11 +400,9 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
                         basicProperties.Headers = new Dictionary<string, object>();
                     }
 
-                    foreach (Zingy.helpers.mnField obj in _serializableProperties.Values.Values)
+                    foreach (Zingy.helpers.mnField obj in headersField.Values.Values)
                     {
-                        var prop = new KeyValuePair<string, string>(obj.Values["Key"].Value, GetValue(obj.Values["Value"].Value));
-
-                        basicProperties.Headers.Add(prop.Key, prop.Value);
+                        basicProperties.Headers.Add(obj.Values["Key"].Value, GetValue(obj.Values["Value"].Value));
                     }
 
                 }

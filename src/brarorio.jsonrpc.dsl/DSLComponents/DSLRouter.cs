@@ -64,11 +64,11 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
         {
             Regex re = new Regex(@"({\$.*?\$})");
             DataTable dt = new DataTable();
-            var ss = re.Matches(expr);
+            var matches = re.Matches(expr);
             string sExpr = expr.Replace("{$", "`$").Replace("$}", "`");
-            if (ss.Count > 0)
+            if (matches.Count > 0)
             {
-                foreach (Match mValue in ss)
+                foreach (Match mValue in matches)
                 {
                     // A value used more than once in the expression has one column.
                     string column = mValue.Value.Replace("{$", "$").Replace("$}", "");
@@ -76,7 +76,7 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
                         dt.Columns.Add(column);
                 }
                 var dr = dt.NewRow();
-                foreach (Match mValue in ss)
+                foreach (Match mValue in matches)
                 {
                     JToken jt = _context.GetJToken(mValue.Value.Replace("{$", "$").Replace("$}", ""));
                     if (jt != null)
@@ -100,9 +100,9 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
         {
             string terminal = GetTerminal(DataContext);
             var res = base.GetNextActivity();
-            var isn = res.Where(p => p.DisplayName == terminal).ToArray();
-            if (isn.Length == 0) return null;
-            return isn;
+            var routed = res.Where(p => p.DisplayName == terminal).ToArray();
+            if (routed.Length == 0) return null;
+            return routed;
         }
     }
     [Serializable]
@@ -112,9 +112,9 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
         {
             string smethod = DataContext.GetJsonRpcMethodName();
             var res = base.GetNextActivity();
-            var isn = res.Where(p => p.DisplayName == smethod).ToArray();
-            if (isn.Count() <= 0) throw new Exception("Endpoint Not Found. Entry name = " + smethod);
-            return isn;
+            var routed = res.Where(p => p.DisplayName == smethod).ToArray();
+            if (routed.Count() <= 0) throw new Exception("Endpoint Not Found. Entry name = " + smethod);
+            return routed;
 
         }
     }

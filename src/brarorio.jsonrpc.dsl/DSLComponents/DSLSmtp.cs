@@ -70,13 +70,13 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
             // Specify the message content.
             MailMessage message = new MailMessage();
             message.From = from;
-            foreach (var stmp in sarrTo)
+            foreach (var address in sarrTo)
             {
-                message.To.Add(stmp);
+                message.To.Add(address);
             }
-            foreach (var stmp in sarrCC)
+            foreach (var address in sarrCC)
             {
-                message.CC.Add(stmp);
+                message.CC.Add(address);
             }
 
             message.Subject = Subject;

@@ -18,8 +18,7 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
 
     private object CreateConnection()
     {
-      DbConnection cn = null;
-      cn = (DbConnection)CreateConnectionCore();
+      DbConnection cn = (DbConnection)CreateConnectionCore();
       if (cn == null)
       {
         cn = (DbConnection)CreateConnectionNet();
@@ -64,18 +63,18 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
     {
       string DataSource = base.DataSource;
       ProviderName = string.Empty;
-      string[] xdatasource = base.DataSource.Split('.');
+      string[] dataSourceParts = base.DataSource.Split('.');
       if (base.DataSource.ToLower().Contains("$.resource."))
       {
-        dynamic resource = this.binContainer.GetValue(xdatasource[2]);
-        ProviderName = ((dynamic)resource).ProviderName;
-        DataSource = ((dynamic)resource).ConnectionString;
+        dynamic resource = this.binContainer.GetValue(dataSourceParts[2]);
+        ProviderName = resource.ProviderName;
+        DataSource = resource.ConnectionString;
       }
       else if (base.DataSource.ToLower().Contains("$.settings."))
       {
-        JObject settings = (JObject)this.binContainer.GetValue(xdatasource[2]);
+        JObject settings = (JObject)this.binContainer.GetValue(dataSourceParts[2]);
         ProviderName = (string)settings["ProviderName"];
-        DataSource = ((JToken)settings).SelectToken($"$.{xdatasource[3]}").ToString();
+        DataSource = settings.SelectToken($"$.{dataSourceParts[3]}").ToString();
       }
       else if (base.DataSource.ToLower().Contains("$."))
       {
@@ -261,13 +260,13 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
 
       if (Properties["Params"].Values.Count > 0)
       {
-        foreach (Zingy.helpers.mnField getdataparamvalue in dataparams.Values.Values)
+        foreach (Zingy.helpers.mnField param in dataparams.Values.Values)
         {
           {
             var p = cmd.CreateParameter();
 
-            p.ParameterName = getdataparamvalue.Values["name"].Value;
-            p.Value = this.ValueTypeConvert(this.GetValue(getdataparamvalue.Values["value"].Value), getdataparamvalue.Values["type"].Value);
+            p.ParameterName = param.Values["name"].Value;
+            p.Value = this.ValueTypeConvert(this.GetValue(param.Values["value"].Value), param.Values["type"].Value);
             cmd.Parameters.Add(p);
           }
         }

@@ -75,17 +75,17 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
             JObject xmlSource = new JObject();
             dynamic resultData = result;
             resultData.bodytype = "xml";
-            JToken s = this.DataContext.GetJToken(path);
-            if (s != null)
+            JToken token = this.DataContext.GetJToken(path);
+            if (token != null)
             {
-                string tagName = s.Path.Substring(s.Path.LastIndexOf('.') + 1);
+                string tagName = token.Path.Substring(token.Path.LastIndexOf('.') + 1);
                 if (tagName.IndexOf('[') > 0)
                 {
                     tagName = tagName.Substring(0, tagName.Length - (tagName.Length - tagName.LastIndexOf('[')));
                 }
-                xmlSource[tagName] = s.DeepClone();
+                xmlSource[tagName] = token.DeepClone();
                 XmlDocument doc = null;
-                if (s.First == s.Last)
+                if (token.First == token.Last)
                 {
                     doc = JsonConvert.DeserializeXmlNode(xmlSource.ToString());
                 }
@@ -118,8 +118,8 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
             JObject result = new JObject();
             dynamic resultData = result;
             resultData.bodytype = "base64";
-            JToken job = this.DataContext.GetJToken(path);
-            resultData.body = this.EncodeTo64(job.ToString());
+            JToken token = this.DataContext.GetJToken(path);
+            resultData.body = this.EncodeTo64(token.ToString());
             return result;
         }
 
@@ -136,46 +136,40 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
 
         private JToken UrlEncode(string path)
         {
-            dynamic job = this.DataContext.GetJToken(path);
-            string resultString = System.Net.WebUtility.UrlEncode(job.ToString());
-            var result = new JValue(resultString);
-            return result;
+            dynamic token = this.DataContext.GetJToken(path);
+            string resultString = System.Net.WebUtility.UrlEncode(token.ToString());
+            return new JValue(resultString);
         }
 
         private JToken UrlDecode(string path)
         {
-            dynamic job = this.DataContext.GetJToken(path);
-            string resultString = System.Net.WebUtility.UrlDecode(job.ToString());
-            var result = new JValue(resultString);
-            return result;
+            dynamic token = this.DataContext.GetJToken(path);
+            string resultString = System.Net.WebUtility.UrlDecode(token.ToString());
+            return new JValue(resultString);
         }
 
         private JToken Md5(string path)
         {
-            dynamic job = this.DataContext.GetJToken(path);
-            string resultString = this.GetHash(job.ToString());
-            var result = new JValue(resultString);
-            return result;
+            dynamic token = this.DataContext.GetJToken(path);
+            string resultString = this.GetHash(token.ToString());
+            return new JValue(resultString);
         }
 
         private JToken NewId()
         {
             string guid = Guid.NewGuid().ToString("D");
-            JToken result = new JValue(guid);
-            return result;
+            return new JValue(guid);
         }
         private string EncodeTo64(string toEncode)
         {
             byte[] toEncodeAsBytes = System.Text.Encoding.UTF8.GetBytes(toEncode);
-            string returnValue = System.Convert.ToBase64String(toEncodeAsBytes);
-            return returnValue;
+            return System.Convert.ToBase64String(toEncodeAsBytes);
         }
 
         private string DecodeFrom64(string encodedData)
         {
             byte[] encodedDataAsBytes = System.Convert.FromBase64String(encodedData);
-            string returnValue = System.Text.Encoding.UTF8.GetString(encodedDataAsBytes);
-            return returnValue;
+            return System.Text.Encoding.UTF8.GetString(encodedDataAsBytes);
         }
 
         /// <summary>

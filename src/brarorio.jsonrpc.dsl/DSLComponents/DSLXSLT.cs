@@ -15,14 +15,14 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
         {
             JObject data = null;
 
-            string dir = Properties["Direct"].Value;
+            string direct = Properties["Direct"].Value;
             string body = Properties["Body"].Value;
             string path = Properties["Path"].Value;
             string from = Properties["From"].Value;
             string output = Properties["Output"].Value;
 
 
-            switch (dir)
+            switch (direct)
             {
                 case ("DATA"):
                     data = TransformByBody(body, from);
@@ -47,8 +47,7 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
             using (System.IO.StringWriter swr = new System.IO.StringWriter())
             {
                 transform.Transform(xdoc, null, swr);
-                var s = swr.ToString();
-                data["body"] = s;
+                data["body"] = swr.ToString();
             }
             return data;
         }
@@ -80,8 +79,7 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
             using (System.IO.StringWriter swr = new System.IO.StringWriter())
             {
                 transform.Transform(xdoc, null, swr);
-                var s = swr.ToString();
-                data["body"] = s;
+                data["body"] = swr.ToString();
             }
             return data;
         }
