@@ -51,8 +51,7 @@ namespace brarorio.jsonrpc.dsl.Dispatcher
         var arrOut = new JArray();
         foreach (object item in taskContext)
         {
-          var _cont_ = (DSLDataContext) item;
-          arrOut.Add(_cont_.Output);
+          arrOut.Add(((DSLDataContext) item).Output);
         }
 
         DataContext.SetValue(output.Value, arrOut, typeOfContext.EnvContext);

@@ -38,9 +38,9 @@ namespace brarorio.jsonrpc.dsl.Dispatcher
                     idx++;
                 } while (idx < count);
 
-                var res = DateTime.Now - start;
+                var elapsed = DateTime.Now - start;
 
-                logger?.Log(LogLevel.Information, string.Format("{0} IsError =  {1}: internal await, total time execute {2}", id, item.IsError, (int)res.TotalMilliseconds));
+                logger?.Log(LogLevel.Information, string.Format("{0} IsError =  {1}: internal await, total time execute {2}", id, item.IsError, (int)elapsed.TotalMilliseconds));
                 if (item.IsError)
                 {
                     throw new Exception(item.Error);

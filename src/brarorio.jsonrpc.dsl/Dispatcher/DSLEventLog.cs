@@ -11,13 +11,13 @@ namespace brarorio.jsonrpc.dsl.Dispatcher
     {
         protected override void InternalExecute(DSLDataContext context)
         {
-            var Map = Properties["Variables"] as mnField;
-            var level = Properties["Level"] as mnField;
+            var variables = Properties["Variables"];
+            var level = Properties["Level"];
 
             if (level.Value.Equals("NONE")) return;
 
             JArray arr = new JArray();
-            foreach (var dr in Map.Values.Values)
+            foreach (var dr in variables.Values.Values)
             {
                 
                 var from = dr.Values["From"].Value;

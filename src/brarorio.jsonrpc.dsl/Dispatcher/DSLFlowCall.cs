@@ -12,16 +12,16 @@ namespace brarorio.jsonrpc.dsl.Dispatcher
         {
 
             if (!Properties.ContainsKey("Params")) return;
-            var values = Properties["Params"] as mnField;
+            var values = Properties["Params"];
 
             if (Properties["Params"].Values.Count > 0)
             {
                 foreach (var dr in values.Values.Values)
                 {
                     var pName = dr.Values["Name"].Value;
-                    var pValueJ = GetValueJToken(dr.Values["Value"].Value);
+                    var pValue = GetValueJToken(dr.Values["Value"].Value);
 
-                    context.SetValue(pName, pValueJ, typeOfContext.Private);
+                    context.SetValue(pName, pValue, typeOfContext.Private);
 
                 }
             }
@@ -31,19 +31,19 @@ namespace brarorio.jsonrpc.dsl.Dispatcher
         {
 
             DSLBaseActivity item = null;
-            var val = Properties["callid"] as mnField;
+            var callId = Properties["callid"];
             var forEachProp = new mnField();
             var forEachItemProp = new mnField();
 
             if (Properties.ContainsKey("ForEach")) {
-                forEachProp = Properties["ForEach"] as mnField;
-                forEachItemProp = Properties["ForEachItem"] as mnField;
+                forEachProp = Properties["ForEach"];
+                forEachItemProp = Properties["ForEachItem"];
             }
 
-            using (var t = new DSLTimerContext("SetParams " + val.Value, logger))
+            using (var t = new DSLTimerContext("SetParams " + callId.Value, logger))
                 SetParams(context);
 
-            item = binContainer.Pop(val.Value);
+            item = binContainer.Pop(callId.Value);
 
             item.Measure = this.Measure;
             item.SetLogger(logger);
@@ -62,11 +62,11 @@ namespace brarorio.jsonrpc.dsl.Dispatcher
                 }
                 else {
 
-                    var lst = context.GetJList(forEachProp.Value);
-                    foreach(var el in lst)
+                    var list = context.GetJList(forEachProp.Value);
+                    foreach(var el in list)
                     {
-                        dynamic cntx = context.DataGramm;
-                        cntx[forEachItemProp.Value] = el;
+                        dynamic dataGramm = context.DataGramm;
+                        dataGramm[forEachItemProp.Value] = el;
 
                         var keepstack = context.TryCatch;
                         context.TryCatch = new Stack<object>();
@@ -78,14 +78,14 @@ namespace brarorio.jsonrpc.dsl.Dispatcher
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 throw;
             }
             finally {
-                using (var t = new DSLTimerContext("binContainer.Push " + val.Value, logger))
+                using (var t = new DSLTimerContext("binContainer.Push " + callId.Value, logger))
                 {
-                    binContainer.Push(val.Value, item);
+                    binContainer.Push(callId.Value, item);
                 };
             }
         }

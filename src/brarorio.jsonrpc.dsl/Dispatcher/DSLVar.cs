@@ -11,8 +11,8 @@ namespace brarorio.jsonrpc.dsl.Dispatcher
         protected override void InternalExecute(DSLDataContext context)
         {
 
-            var Map = Properties["Mapping"] as mnField;
-            foreach (var dr in Map.Values.Values)
+            var mapping = Properties["Mapping"];
+            foreach (var dr in mapping.Values.Values)
             {
                 CopyData(dr, context);
             }
@@ -22,9 +22,9 @@ namespace brarorio.jsonrpc.dsl.Dispatcher
         {
             JToken value = null;
             typeOfContext toScope = typeOfContext.Private;
-            string ffromScope = fld.Values["FromScope"].Value;
+            string fromScope = fld.Values["FromScope"].Value;
             string from = fld.Values["From"].Value;
-            switch (ffromScope)
+            switch (fromScope)
             {
                 case "DECLARE":
                     value = new JValue(from);

@@ -106,8 +106,7 @@ namespace brarorio.jsonrpc.dsl.identity
   SELECT mri.mnregobject  ,MAX(CAST(ISNULL(mri.[add], 0) AS INT)) as 'add'  ,MAX(CAST(ISNULL(mri.[delete], 0) AS INT)) as 'delete'  ,MAX(CAST(ISNULL(mri.[select], 0) AS INT)) as 'select'  ,MAX(CAST(ISNULL(mri.[execute], 0)AS INT)) as 'execute'  ,MAX(CAST(ISNULL(mri.visible, 0) AS INT)) as 'visible'  ,MAX(CAST(ISNULL(mri.readonly,0) AS INT)) as 'readonly'  ,'user' as righttype  FROM mnroleright mri  JOIN mnregobject mobj ON(mri.mnregobject = mobj.id AND mobj.name = @objname)  WHERE mri.mnuserid = @id  GROUP BY mri.mnregobject ";
             user.AddToDbCommand(ref dbc, "id",userid);
             user.AddToDbCommand(ref dbc, "objname", ObjectName);
-            DataTable dt = user.Query(dbc);
-            return dt;
+            return user.Query(dbc);
         }
         
         public bool Exists(string login)
@@ -152,36 +151,33 @@ namespace brarorio.jsonrpc.dsl.identity
             SigningCredentials signingCredentials = new SigningCredentials(securityKey, "HS256");
             var header = new JwtHeader(signingCredentials);
             JwtSecurityToken securityToken = new JwtSecurityToken(header, payload);
-            string resp = securityTokenHandler.WriteToken(securityToken);
-            return resp;
+            return securityTokenHandler.WriteToken(securityToken);
         }
         
-        public static bool ValidateToken(string authToken, string iis, string aud, string sckey)
+        public static bool ValidateToken(string authToken, string issuer, string aud, string sckey)
         {
             var securityTokenHandler = new JwtSecurityTokenHandler();
-            var validationParameters = GetValidationParameters(iis, aud, sckey);
+            var validationParameters = GetValidationParameters(issuer, aud, sckey);
             try
             {
-                SecurityToken validatedToken;
-                IPrincipal principal = securityTokenHandler.ValidateToken(authToken, validationParameters, out validatedToken);
+                securityTokenHandler.ValidateToken(authToken, validationParameters, out _);
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                var msg = e.Message;
                 return false;
             }
             
             return true;
         }
         
-        private static TokenValidationParameters GetValidationParameters(string iis,string aud,string key)
+        private static TokenValidationParameters GetValidationParameters(string issuer,string aud,string key)
         {
             return new TokenValidationParameters()
             {
                 ValidateLifetime     = true, // The generated token expires after its lifetime
                 ValidateAudience     = true,
                 ValidateIssuer       = true,
-                ValidIssuer          = iis,
+                ValidIssuer          = issuer,
                 ValidAudience        = aud,
                 IssuerSigningKey     = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(key)) // The same key as the one that generate the token
             };
