@@ -46,8 +46,7 @@ namespace brarorio.jsonrpc.dsl.Core
                     default:
                         if (valuesToken.Count > 0)
                         {
-                            JToken ajs = (valuesToken.Count == 1) ? valuesToken[0] : new JArray { values.ToArray() };
-                            result = ajs;
+                            result = (valuesToken.Count == 1) ? valuesToken[0] : new JArray { values.ToArray() };
                         }
                         break;
                 }
@@ -56,8 +55,7 @@ namespace brarorio.jsonrpc.dsl.Core
             {
                 if (valuesToken.Count > 0)
                 {
-                    JToken ajs = (valuesToken.Count == 1) ? valuesToken[0] : new JArray { values.ToArray() };
-                    result = ajs;
+                    result = (valuesToken.Count == 1) ? valuesToken[0] : new JArray { values.ToArray() };
                 }
             }
 
@@ -232,7 +230,7 @@ namespace brarorio.jsonrpc.dsl.Core
     public abstract class DSLBaseActivity : IDSLActivity
     {
         [System.NonSerialized]
-        private DSLDataContext _output = null;
+        private DSLDataContext _dataContext = null;
         private string _customproperties = string.Empty;
         [NonSerialized]
         private App.Metrics.IMeasureMetrics _measure;
@@ -255,7 +253,7 @@ namespace brarorio.jsonrpc.dsl.Core
         [Newtonsoft.Json.JsonIgnore]
         public DSLDataContext DataContext
         {
-            get { return _output; }
+            get { return _dataContext; }
         }
 
         [XmlIgnore]
@@ -366,11 +364,11 @@ namespace brarorio.jsonrpc.dsl.Core
         /// <param name="context"></param>
         public virtual void SetInArguments(DSLDataContext context)
         {
-            _output = context;
+            _dataContext = context;
         }
         public void SetOutput(DSLDataContext context)
         {
-            _output = context;
+            _dataContext = context;
         }
 
         public virtual void SetCustomProperties(string value)
@@ -462,8 +460,7 @@ namespace brarorio.jsonrpc.dsl.Core
 
             if (_parent == null || !string.IsNullOrEmpty(startID)) // main element or region 
             {
-                DSLBaseActivity[] items = new DSLBaseActivity[] { (DSLBaseActivity)_items[startID] };
-                return items;
+                return new DSLBaseActivity[] { (DSLBaseActivity)_items[startID] };
             }
 
 
@@ -493,14 +490,12 @@ namespace brarorio.jsonrpc.dsl.Core
         public void Execute(DSLDataContext context)
         {
             var start = DateTime.Now;
-            _output = context;
+            _dataContext = context;
 
             logger?.Log(Microsoft.Extensions.Logging.LogLevel.Debug, "Start => " + this.GetType().FullName.ToString() + "." + DisplayName + " =>[" + (id) + "] ");
 
             try
             {
-                var token = context.cancelToken;
-
                 if (context.cancelToken.IsCancellationRequested)
                 {
                     context.cancelToken.ThrowIfCancellationRequested();
@@ -537,13 +532,13 @@ namespace brarorio.jsonrpc.dsl.Core
 
                 if (resp.ToLower().Contains("$.resource."))
                 {
-                    var value = (binContainer.GetValue(parses[2]));
+                    var value = binContainer.GetValue(parses[2]);
                     resp = ((dynamic)value).ConnectionString;
                 }
                 else if (resp.ToLower().Contains("$.settings."))
                 {
                     var value = (JObject)binContainer.GetValue(parses[2]);
-                    resp = ((JToken)value).SelectToken("$.table[?(@.name=='" + parses[3] + "')].value").ToString();
+                    resp = value.SelectToken("$.table[?(@.name=='" + parses[3] + "')].value").ToString();
                 }
                 else if (resp.Contains("$."))
                 {
@@ -568,13 +563,13 @@ namespace brarorio.jsonrpc.dsl.Core
 
                 if (paramValue.ToLower().Contains("$.resource."))
                 {
-                    var value = (binContainer.GetValue(parses[2]));
+                    var value = binContainer.GetValue(parses[2]);
                     resp = ((dynamic)value).ConnectionString;
                 }
                 else if (paramValue.ToLower().Contains("$.settings."))
                 {
                     var value = (JObject)binContainer.GetValue(parses[2]);
-                    resp = (JToken)((JToken)value).SelectToken("$.table[?(@.name=='" + parses[3] + "')].value").ToString();
+                    resp = value.SelectToken("$.table[?(@.name=='" + parses[3] + "')].value").ToString();
                 }
                 else if (paramValue.Contains("$."))
                 {
@@ -640,8 +635,7 @@ namespace brarorio.jsonrpc.dsl.Core
 
         public DSLBaseActivity Clone()
         {
-            DSLBaseActivity newObj = DSLActivityExtension.GetDeepClone<DSLBaseActivity>(this);
-            return newObj;
+            return DSLActivityExtension.GetDeepClone<DSLBaseActivity>(this);
         }
         public virtual DSLBaseActivity getSelf() => this;
     }

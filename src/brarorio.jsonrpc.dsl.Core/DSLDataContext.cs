@@ -438,23 +438,23 @@ namespace brarorio.jsonrpc.dsl.Core
         public object GetValue(string PropertyPath, typeOfContext TypeOfContext = typeOfContext.Locals)
         {
             // A context value outside the four cases returns null.
-            object g = null;
+            object value = null;
             switch (TypeOfContext)
             {
                 case typeOfContext.DataGram:
-                    g = TryGetValue(_dataGramm, PropertyPath);
+                    value = TryGetValue(_dataGramm, PropertyPath);
                     break;
                 case typeOfContext.Env:
-                    g = TryGetValue(_environment, PropertyPath);
+                    value = TryGetValue(_environment, PropertyPath);
                     break;
                 case typeOfContext.Locals:
-                    g = TryGetValue(_local, PropertyPath);
+                    value = TryGetValue(_local, PropertyPath);
                     break;
                 case typeOfContext.Output:
-                    g = TryGetValue(_output, PropertyPath);
+                    value = TryGetValue(_output, PropertyPath);
                     break;
             }
-            return g;
+            return value;
         }
 
         /// <summary>
@@ -473,56 +473,55 @@ namespace brarorio.jsonrpc.dsl.Core
         {
             // mnFunction built from the path supplies the JSON path to query (jpath), and its
             // Invoke receives the matches; whatever Invoke returns is passed back.
-            var fu = new mnFunction(PropertyPath);
-            JToken e = fu.Invoke(GetJList(fu.jpath));
-            return e;
+            var function = new mnFunction(PropertyPath);
+            return function.Invoke(GetJList(function.jpath));
         }
 
         public IEnumerable<JToken> GetJList(string PropertyPath)
         {
             string result = PropertyPath;
-            IEnumerable<JToken> q = null;
+            IEnumerable<JToken> tokens = null;
 
             // The store keyword must be the second segment and the path needs at least three
             // segments. For example, "$.Env.a" splits to ["$","Env","a"]; ENV matches, and
             // removing "Env." leaves "$.a" to query against Environment.
-            string[] t = PropertyPath.Split('.');
-            if (t.Length > 2)
+            string[] segments = PropertyPath.Split('.');
+            if (segments.Length > 2)
             {
                 //Если присутствует два и более ключевое слово контекста
-                switch (t[1].ToUpper())
+                switch (segments[1].ToUpper())
                 {
                     case "ENV":
                     case "ENVIRONMENT":
-                        result = PropertyPath.Replace($"{t[1]}.","");
-                        q = ((JObject)Environment).SelectTokens(result);
+                        result = PropertyPath.Replace($"{segments[1]}.","");
+                        tokens = ((JObject)Environment).SelectTokens(result);
                         break;
                     case "DATAGRAM":
                     case "DATAGRAMM":
-                        result = PropertyPath.Replace($"{t[1]}.", "");
-                        q = ((JObject)DataGramm).SelectTokens(result);
+                        result = PropertyPath.Replace($"{segments[1]}.", "");
+                        tokens = ((JObject)DataGramm).SelectTokens(result);
                         break;
                     case "OUTPUT":
-                        result = PropertyPath.Replace($"{t[1]}.", "");
-                        q = ((JObject)Output).SelectTokens(result);
+                        result = PropertyPath.Replace($"{segments[1]}.", "");
+                        tokens = ((JObject)Output).SelectTokens(result);
                         break;
                     case "LOCALENVIRONMENT":
                     case "LOCAL":
-                        result = PropertyPath.Replace($"{t[1]}.", "");
-                        q = ((JObject)Local).SelectTokens(result);
+                        result = PropertyPath.Replace($"{segments[1]}.", "");
+                        tokens = ((JObject)Local).SelectTokens(result);
                         break;
                      // An unrecognised second segment queries Local with the whole path unchanged.
                      default:
-                        q = ((JObject)Local).SelectTokens(result);
+                        tokens = ((JObject)Local).SelectTokens(result);
                         break;
                 }
             }
             else
             {
                 // Paths with fewer than three segments, such as "$.a", always query Local.
-                q = ((JObject)Local).SelectTokens(result);
+                tokens = ((JObject)Local).SelectTokens(result);
             }
-            return q;
+            return tokens;
         }
 
         /// <summary>
