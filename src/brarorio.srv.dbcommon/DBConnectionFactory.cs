@@ -46,12 +46,12 @@ namespace brarorio.srv.dbcommon
         /// <param name="ConnectionString">строка подключения</param>
         public static object Get(string ConnectionString)
         {
-            object connection = null;
+            DbConnection connection = null;
             DBConnectionPool pool;
             // Get only looks the pool up and never creates one; pools come only from AddPool.
             connectionPools.TryGetValue(ConnectionString, out pool);
             connection = pool.Get();
-            connectionOwners.AddOrUpdate((DbConnection)connection, pool);
+            connectionOwners.AddOrUpdate(connection, pool);
             return connection;
         }
 

@@ -36,12 +36,12 @@ namespace brarorio.srv.dbcommon
         /// <summary>
         /// конкурирующая очередь с коннектами
         /// </summary>
-        ConcurrentQueue<DbConnection> queues = new ConcurrentQueue<DbConnection>();
+        ConcurrentQueue<DbConnection> queue = new ConcurrentQueue<DbConnection>();
 
         /// <summary>
         /// количество созданных подключений
         /// </summary>
-        int cnt = 0;
+        int createdCount = 0;
 
         /// <summary>
         /// создать пул заданного размера для заданной строки подключения
@@ -66,7 +66,7 @@ namespace brarorio.srv.dbcommon
             DbConnection connection = null;
             // TryDequeue leaves connection null when the queue is empty, and that null is what
             // triggers creating a new connection.
-            while (queues.TryDequeue(out connection) && connection.State != System.Data.ConnectionState.Open)
+            while (queue.TryDequeue(out connection) && connection.State != System.Data.ConnectionState.Open)
             {
                 connection.Dispose();
                 connection = null;
@@ -85,7 +85,7 @@ namespace brarorio.srv.dbcommon
         {
             // The connection is enqueued exactly as given, with no check of its state or of which
             // pool created it.
-            queues.Enqueue(conn);
+            queue.Enqueue(conn);
         }
 
         /// <summary>
@@ -101,13 +101,13 @@ namespace brarorio.srv.dbcommon
                 {
                     for (int i = 0; i < _minSize; i++)
                     {
-                        queues.Enqueue(CreateConnection());
+                        queue.Enqueue(CreateConnection());
                     }
                 }
                 catch
                 {
                     // The connections opened before the failure are closed.
-                    while (queues.TryDequeue(out var opened))
+                    while (queue.TryDequeue(out var opened))
                         opened.Dispose();
                     throw;
                 }
@@ -126,7 +126,7 @@ namespace brarorio.srv.dbcommon
             // The factory is looked up by name on every call; DBCommonProviderFactory caches it
             // after the first assembly load.
             DbConnection connection = DBCommonProviderFactory.GetFactory(_ProviderName).CreateConnection();
-            cnt++;
+            createdCount++;
             connection.ConnectionString = ConnectionString;
             // A newly created connection is normally Closed, so it is opened here. Any failure in
             // Open propagates to Get or to the constructor.

@@ -39,7 +39,7 @@ namespace brarorio.srv.dbcommon
         {
             var rows = new List<dynamic>();
             foreach (DataRow dr in dt.Rows)
-                rows.Add((dynamic)new DynamicDataRow(dr));
+                rows.Add(new DynamicDataRow(dr));
             return rows;
         }
 
