@@ -41,12 +41,12 @@ namespace ormlite
         public static string MD5Compute(string s)
         {
             MD5 md5 = System.Security.Cryptography.MD5.Create();
-            byte[] newbyt = md5.ComputeHash(
+            byte[] hash = md5.ComputeHash(
                 System.Text.Encoding.UTF8.GetBytes(s));
             StringBuilder str = new StringBuilder();
-            foreach (byte newbyte in newbyt)
+            foreach (byte hashByte in hash)
             {
-                str.Append(String.Format("{0:000}", newbyte));
+                str.Append(String.Format("{0:000}", hashByte));
             }
             return str.ToString();
         }
@@ -302,17 +302,17 @@ namespace ormlite
             sql.Transaction = DataBaseConnect.ActiveTransaction != null ? DataBaseConnect.ActiveTransaction : null;
             ires = sql.ExecuteNonQuery();
           
-            DataRow ar = tbl.NewRow();
-            ar["res"] = ires;
+            DataRow row = tbl.NewRow();
+            row["res"] = ires;
             if (bIdentity)
             {
-                using DbCommand cn_idcmd = cndb.CreateCommand();                
-                cn_idcmd.Transaction = DataBaseConnect.ActiveTransaction != null ? DataBaseConnect.ActiveTransaction : null;
-                cn_idcmd.CommandText = sIdentity;
-                object id = cn_idcmd.ExecuteScalar();
-                ar[pk] = id;
+                using DbCommand identityCommand = cndb.CreateCommand();                
+                identityCommand.Transaction = DataBaseConnect.ActiveTransaction != null ? DataBaseConnect.ActiveTransaction : null;
+                identityCommand.CommandText = sIdentity;
+                object id = identityCommand.ExecuteScalar();
+                row[pk] = id;
             }
-            tbl.Rows.Add(ar);
+            tbl.Rows.Add(row);
            
             return tbl;
         }
@@ -420,10 +420,10 @@ namespace ormlite
         public void AddToDbCommand(ref DbCommand dbCommand, string FieldName, string FieldValue)
         {
             string sParam = "@" + FieldName;
-            DbParameter ddp = dbCommand.CreateParameter();
-            ddp.ParameterName = sParam;
-            ddp.Value = FieldValue;
-            dbCommand.Parameters.Add(ddp);
+            DbParameter parameter = dbCommand.CreateParameter();
+            parameter.ParameterName = sParam;
+            parameter.Value = FieldValue;
+            dbCommand.Parameters.Add(parameter);
         }
 
         private DbCommand insert(NameValueCollection afields)
@@ -490,8 +490,7 @@ namespace ormlite
             {
                 sql_cmd += SetCmd;
                 Regex rx = new Regex(@"@([_a-zA-Z]+)");
-                string SqlCmd = SetCmd;
-                foreach (Match m in rx.Matches(SqlCmd))
+                foreach (Match m in rx.Matches(SetCmd))
                 {
                     AddToDbCommand(ref sql, m.Value.Substring(1), afields[m.Value.Substring(1)]);
                 }
@@ -575,15 +574,15 @@ namespace ormlite
                 SortedList jentity = (SortedList)aJoin[tmp];
                 if(jentity != null)
                 {
-                    Entity thejoinenity = (Entity)jentity["entity"];
+                    Entity joinEntity = (Entity)jentity["entity"];
                     ArrayList fieldkeys = (ArrayList)jentity["byfields"];
-                    if(thejoinenity != null && fieldkeys.Count > 0)
+                    if(joinEntity != null && fieldkeys.Count > 0)
                     {
-                        sjoin = sjoin + " left join " + thejoinenity.entityname;
-                        sjoin = sjoin + ((!string.IsNullOrEmpty(thejoinenity._alias)) ? " as " + thejoinenity._alias : "");
+                        sjoin = sjoin + " left join " + joinEntity.entityname;
+                        sjoin = sjoin + ((!string.IsNullOrEmpty(joinEntity._alias)) ? " as " + joinEntity._alias : "");
                         sjoin = sjoin + " on ( 1 = 1 ";
                         sjoin = sjoin + " AND " + this.alias() + "." + fieldkeys[0] + 
-                        " = " + thejoinenity.alias() + "." +  fieldkeys[1];
+                        " = " + joinEntity.alias() + "." +  fieldkeys[1];
                         sjoin = sjoin + ") \n\t";
                     }
                 }
@@ -599,21 +598,21 @@ namespace ormlite
             // A key with fewer parts takes the default group operator and comparison.
             if (fields.Length > 1 && fields.Length < 4) Array.Resize(ref fields, 4);
             string csql = string.Empty;
-            string sPram = fields[0];
+            string paramName = fields[0];
             // A field that is already a parameter, e.g. both ends of a range, gets a parameter of its own.
-            if (cmd.Parameters.Contains("@" + sPram)) sPram = sPram + cmd.Parameters.Count;
+            if (cmd.Parameters.Contains("@" + paramName)) paramName = paramName + cmd.Parameters.Count;
             fields[0] = fields[0].Contains(".") ? fields[0] : string.Format("{0}.{1}", alias(), fields[0]);
-            AddToDbCommand(ref cmd, sPram, value);
+            AddToDbCommand(ref cmd, paramName, value);
 
             if(fields.Length==1)
             {
-                csql = csql + string.Format("@#@AND ({0} = @{1}) ",fields[0] ,sPram);
+                csql = csql + string.Format("@#@AND ({0} = @{1}) ",fields[0] ,paramName);
             }
             else
             {
                 csql = csql + string.Format("{0}@#@ ", fields[1]) + ((string.IsNullOrEmpty(fields[2])) ? " AND " : fields[2] + " ");
                 csql = csql + " ( " + fields[0] + " " + ((string.IsNullOrEmpty(fields[3]) ? "= " : fields[3]));
-                csql = csql + " @" + sPram + " )";
+                csql = csql + " @" + paramName + " )";
             }
 
             return csql;
@@ -642,9 +641,9 @@ namespace ormlite
               ((ArrayList)sl_cond[oprkey]).Add(condition);
             }
 
-            foreach (string khey in sl_cond.Keys)
+            foreach (string oprkey in sl_cond.Keys)
             {
-              ArrayList aslist = (ArrayList)sl_cond[khey];
+              ArrayList aslist = (ArrayList)sl_cond[oprkey];
               for (int count = 0; count <= aslist.Count - 1; count++)
               {
                 sql = sql + (string)aslist[count] + " \n\t";

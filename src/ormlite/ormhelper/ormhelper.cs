@@ -20,8 +20,8 @@ namespace ormhelper
 		    
 		    XmlNamespaceManager ns = new XmlNamespaceManager(doc.NameTable);
 		    ns.AddNamespace("edmx", doc.DocumentElement.NamespaceURI);
-		    XmlNode node = doc.SelectSingleNode("/edmx:EDMX/edmx:Runtime/edmx:StorageModels", ns);
-		    XmlNode node1=doc.SelectSingleNode("/edmx:EDMX/edmx:Runtime/edmx:ConceptualModels", ns);
+		    XmlNode storageModels = doc.SelectSingleNode("/edmx:EDMX/edmx:Runtime/edmx:StorageModels", ns);
+		    XmlNode conceptualModels=doc.SelectSingleNode("/edmx:EDMX/edmx:Runtime/edmx:ConceptualModels", ns);
 	    }
 
 	}
