@@ -15,9 +15,9 @@ namespace CydaNix.Controls
 
         public void FillData(DataTable dt)
         {
-            using (var conn = new SQLiteDataAdapter("select id,name,port,'stopped' as status from appserver", _connectionstring))
+            using (var adapter = new SQLiteDataAdapter("select id,name,port,'stopped' as status from appserver", _connectionstring))
             {
-                conn.Fill(dt);
+                adapter.Fill(dt);
             }
         }
 

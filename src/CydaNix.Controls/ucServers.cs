@@ -186,17 +186,17 @@ namespace CydaNix.Controls
 
         private void DelServer(string id)
         {
-            var tables = dsServers.Tables["Server"];
+            var table = dsServers.Tables["Server"];
             
             // Single quotes are doubled for the filter syntax, so id a'b becomes id = 'a''b'.
             // app.del runs only when the table holds the row, and only the first match is removed.
-            var s = tables.Select(string.Format("id = '{0}'", id.Replace("'", "''")));
+            var rows = table.Select(string.Format("id = '{0}'", id.Replace("'", "''")));
 
-            if (s.Length>0)
+            if (rows.Length>0)
             {
                 app.del(id);
 
-                tables.Rows.Remove(s[0]);
+                table.Rows.Remove(rows[0]);
             }
         }
 
@@ -238,13 +238,13 @@ namespace CydaNix.Controls
         /// </summary>
         private void FillServer()
         {
-            var tables = dsServers.Tables["Server"];
+            var table = dsServers.Tables["Server"];
 
-            tables.Rows.Clear();
+            table.Rows.Clear();
 
-            app.FillData(tables);
+            app.FillData(table);
 
-            foreach (DataRow item in tables.Rows)
+            foreach (DataRow item in table.Rows)
             {
                 AddListServers(string.Format("{0}", item["id"]), string.Format("{0}", item["name"]), string.Format("{0}", item["port"]),string.Format("{0}",item["status"]));
             }
@@ -272,9 +272,9 @@ namespace CydaNix.Controls
 
             var fullpath = GetFullPathServer(id);
 
-            var port2=string.Format("{0}", (int.Parse(port) + 1));
+            var httpsPort=string.Format("{0}", (int.Parse(port) + 1));
 
-            var arguments = "ZingySrv.dll --urls \"http://*:" + port +";https://*:" + port2 + "\"";
+            var arguments = "ZingySrv.dll --urls \"http://*:" + port +";https://*:" + httpsPort + "\"";
 
              si = new ProcessStartInfo();
             
