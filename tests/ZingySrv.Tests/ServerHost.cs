@@ -13,7 +13,7 @@ using Microsoft.Extensions.Logging;
 namespace ZingySrv.Tests
 {
     /// <summary>
-    /// Starts ZingySrv in-process as Program builds it, in a new content root holding 008's
+    /// Starts ZingySrv in-process as Program builds it, in a new content root holding ZingySrv's
     /// appsettings.json and a test bin, with settings laid over them.
     /// </summary>
     public static class ServerHost
@@ -44,7 +44,7 @@ namespace ZingySrv.Tests
         {
             var root = Path.Combine(Path.GetTempPath(), "zingysrv-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(root);
-            File.Copy(Path.Combine(RepoRoot, "008_ZingySrv", "appsettings.json"), Path.Combine(root, "appsettings.json"));
+            File.Copy(Path.Combine(RepoRoot, "src", "ZingySrv", "appsettings.json"), Path.Combine(root, "appsettings.json"));
             var services = TestServices.Settings;
             File.WriteAllText(Path.Combine(root, "zingy.dat"), File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data", bin))
                 .Replace("%MYSQL%", TestServices.MySql).Replace("%RABBIT%", (string)services["rabbitmq"])

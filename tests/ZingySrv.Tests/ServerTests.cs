@@ -172,7 +172,7 @@ namespace ZingySrv.Tests
             // The program itself, run as its user runs it, in a folder with Plugins/TestPlugin/TestPlugin.dll.
             var node = ServerHost.NewContentRoot();
             var output = Path.GetDirectoryName(typeof(Startup).Assembly.Location).Replace(
-                Path.Combine("tests", "ZingySrv.Tests"), "008_ZingySrv");
+                Path.Combine("tests", "ZingySrv.Tests"), Path.Combine("src", "ZingySrv"));
             foreach (var file in Directory.GetFiles(output))
                 File.Copy(file, Path.Combine(node, Path.GetFileName(file)), true);
             Directory.Move(plugins, Path.Combine(node, "Plugins"));
