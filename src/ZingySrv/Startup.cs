@@ -132,10 +132,10 @@ namespace ZingySrv
                 DateTime dt2 = DateTime.Now; dt2.AddMilliseconds(-dt2.Millisecond);
 
                 dt1 = DateTime.Now; dt1.AddMilliseconds(-dt2.Millisecond);
-                var p = string.Format(" {0} => {1}", context.Request.PathBase, context.Request.Path);
+                var requestPath = string.Format(" {0} => {1}", context.Request.PathBase, context.Request.Path);
                 await context.Response.WriteAsync("<p style='color:black;'>" + appname + "</p><br/><p>" +
                                                   appsetting.Description + "</p><br/><p>" +
-                                                  p + "</p>" +
+                                                  requestPath + "</p>" +
                                                   string.Format("<p> {0} {1} {2} </p><p>{3}</p>",
                                         CompareDateTime(dt1, dt2),
                                         dt1, dt2,
@@ -146,10 +146,10 @@ namespace ZingySrv
 
         private BinContainer BinContainerInit(string path)
         {
-            var _binContainer = BinContainer.Deserialize(path);
-            _binContainer.InitPooling();
+            var binContainer = BinContainer.Deserialize(path);
+            binContainer.InitPooling();
 
-            return _binContainer;
+            return binContainer;
         }
 
 
@@ -184,8 +184,8 @@ namespace ZingySrv
                 gates[gate.name] = zingyGate;
 
 
-                var h = new RouteHandler(zingyGate.Handle);
-                var builder = new RouteBuilder(app, h);
+                var routeHandler = new RouteHandler(zingyGate.Handle);
+                var builder = new RouteBuilder(app, routeHandler);
                 builder.MapRoute(gate.name, "{controller}", null, new { controller = gate.name });
                 app.UseRouter(builder.Build());
             }
@@ -199,8 +199,7 @@ namespace ZingySrv
                 node += "\"" + section.Key + "\":";
                 if (section.Value == null)
                 {
-                    var r = GetSectionContent(section);
-                    node += "{\n" + r + "},\n";
+                    node += "{\n" + GetSectionContent(section) + "},\n";
                 }
                 else
                 {
@@ -227,9 +226,9 @@ namespace ZingySrv
                 });
 
 
-            var value = AppConfiguration["MetricsOptions:FormatMetrics"];
+            var formatMetrics = AppConfiguration["MetricsOptions:FormatMetrics"];
 
-            switch (value)
+            switch (formatMetrics)
             {
                 case "Json":
                     metrics.OutputMetrics.AsJson((Action<MetricsJsonOptions>)null);
@@ -292,17 +291,17 @@ namespace ZingySrv
             }
 
 
-            var metricsex = metrics.Build();
-            services.AddMetrics(metricsex);
+            var metricsRoot = metrics.Build();
+            services.AddMetrics(metricsRoot);
             if (!string.IsNullOrEmpty(AppConfiguration["MetricsOptions:FormatMetrics"])
                          && AppConfiguration["MetricsOptions:FormatMetrics"].Equals("Prometeus"))
                 services.AddMetricsEndpoints(options => // Default Metrics endpoints use the Protobuf format.
                 {
-                    options.MetricsTextEndpointOutputFormatter = metricsex.OutputMetricsFormatters
+                    options.MetricsTextEndpointOutputFormatter = metricsRoot.OutputMetricsFormatters
                     .OfType<MetricsPrometheusTextOutputFormatter>()
                     .First();
 
-                    options.MetricsEndpointOutputFormatter = metricsex.OutputMetricsFormatters
+                    options.MetricsEndpointOutputFormatter = metricsRoot.OutputMetricsFormatters
                     .OfType<MetricsPrometheusProtobufOutputFormatter>()
                     .First();
                 });

@@ -6,9 +6,9 @@ namespace ZingySrv.core
 {
     public static class ZingyAppMetrics
     {
-        public static TimerOptions GetTimerMetrix(string gatename, string jrpcmethod)
+        public static TimerOptions GetTimerMetrics(string gatename, string jrpcmethod)
         {
-            var healthOptions = new TimerOptions
+            var timerOptions = new TimerOptions
             {
                 Name = "Request Timer " + gatename + "." + jrpcmethod,
                 MeasurementUnit = Unit.Requests,
@@ -16,7 +16,7 @@ namespace ZingySrv.core
                 RateUnit = TimeUnit.Milliseconds
             };
 
-            return healthOptions;
+            return timerOptions;
         }
 
         public static MeterOptions GetMeterJRPCStatus(string name, string jrpcmethod)
@@ -54,7 +54,7 @@ namespace ZingySrv.core
 
         public static TimerOptions GetTimerService(string name, string servicetype)
         {
-            var healthOptions = new TimerOptions
+            var timerOptions = new TimerOptions
             {
                 Name = "Execute Timer [" + servicetype + "].[" + name + "]",
                 MeasurementUnit = Unit.Requests,
@@ -62,7 +62,7 @@ namespace ZingySrv.core
                 RateUnit = TimeUnit.Milliseconds
             };
 
-            return healthOptions;
+            return timerOptions;
         }
     }
 }

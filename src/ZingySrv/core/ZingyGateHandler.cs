@@ -63,7 +63,7 @@ namespace ZingySrv.core
             {
                 await context.Response.WriteAsync(flow.MakeResponse());
                 method = method ?? "";
-                metrics.Provider.Timer.Instance(ZingyAppMetrics.GetTimerMetrix(gate.name, method)).Record(watch.ElapsedMilliseconds, TimeUnit.Milliseconds);
+                metrics.Provider.Timer.Instance(ZingyAppMetrics.GetTimerMetrics(gate.name, method)).Record(watch.ElapsedMilliseconds, TimeUnit.Milliseconds);
                 metrics.Measure.Meter.Mark(ZingyAppMetrics.GetMeterJRPCStatus(gate.name, method), dataContext.IsError ? "error" : "success");
             }
             finally
