@@ -159,10 +159,7 @@ namespace brarorio.jsonrpc.dsl.Core
             // Buffering makes the body seekable, so a body that earlier code read is read again
             // from the start.
             httpContext.Request.EnableBuffering();
-            if (httpContext.Request.Body.CanSeek)
-            {
-                httpContext.Request.Body.Seek(0, SeekOrigin.Begin);
-            }
+            httpContext.Request.Body.Seek(0, SeekOrigin.Begin);
             // The body is buffered and left open, and rewound after reading, so that Request.Form
             // can read it again for form content types.
             using (StreamReader stream = new StreamReader(httpContext.Request.Body, leaveOpen: true))

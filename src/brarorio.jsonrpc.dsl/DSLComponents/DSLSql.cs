@@ -207,7 +207,6 @@ namespace brarorio.jsonrpc.dsl.DSLComponents
 
           }
         }
-        if (base.IsFlowEvent) cn.Close();
       }
     }
 

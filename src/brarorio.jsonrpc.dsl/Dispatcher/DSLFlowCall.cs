@@ -78,10 +78,6 @@ namespace brarorio.jsonrpc.dsl.Dispatcher
                     }
                 }
             }
-            catch (Exception)
-            {
-                throw;
-            }
             finally {
                 using (var t = new DSLTimerContext("binContainer.Push " + callId.Value, logger))
                 {
